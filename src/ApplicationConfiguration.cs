@@ -11,6 +11,8 @@ internal static class ApplicationConfiguration {
   {
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
     Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
   }
 }

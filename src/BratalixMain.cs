@@ -264,6 +264,9 @@ namespace GarteNix
 
         private void BratalixMain_Load(object sender, EventArgs e)
         {
+            // The fonts are loaded first: the welcome form shown on first launch uses them.
+            SetFonts();
+
             // First-launch setup runs only when the app is not already quitting; it saves the user
             // and last-scan date, then enables the context menu, startup entry and welcome form.
             if (Properties.Settings.Default.FirstLaunch && quitWholeApplication == false)
@@ -277,7 +280,6 @@ namespace GarteNix
                 MoveWelcomeForm(true);
             }
 
-            SetFonts();
             ArrangeControls();
             SelectMenu("Start");
 
