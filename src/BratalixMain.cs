@@ -42,6 +42,7 @@ namespace GarteNix
         // application functionality parameters
         public bool quitWholeApplication = false;
         bool startHidden = false;
+        bool formLoaded = false;
 
         // services needed
         BratalixStart startForm;
@@ -264,6 +265,11 @@ namespace GarteNix
 
         private void BratalixMain_Load(object sender, EventArgs e)
         {
+            // Mono raises Load again when ShowForm's ShowInTaskbar re-creates the window handle;
+            // it runs once, as on Windows.
+            if (formLoaded) { return; }
+            formLoaded = true;
+
             // The fonts are loaded first: the welcome form shown on first launch uses them.
             SetFonts();
 
