@@ -140,6 +140,24 @@ namespace Bratalix.Tests
 
         public static ListView List(BratalixMain main, string name) => Get<ListView>(main, name);
 
+        /// <summary>Holds or releases the Ctrl key as Mono's X11 keyboard state reports it.</summary>
+        public static void HoldControl(bool down)
+        {
+            object keyboard = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Keyboard", Any).GetValue(null);
+            ((byte[])keyboard.GetType().GetField("key_state_table", Any).GetValue(keyboard))[(int)Keys.ControlKey] = (byte)(down ? 0x80 : 0);
+        }
+
+        /// <summary>Runs the action and returns what the Explorer stand-in (stubs/explorer.exe) was asked to show.</summary>
+        public static string Explorer(System.Action action)
+        {
+            string log = Path.Combine(Path.GetTempPath(), "explorer-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("EXPLORER_LOG", log);
+            action();
+            Pump(() => File.Exists(log), 10000);
+            Pump(() => false, 200);
+            return File.Exists(log) ? File.ReadAllText(log).Trim() : null;
+        }
+
         /// <summary>Pumps the message loop until the condition holds or the time runs out.</summary>
         public static bool Pump(Func<bool> until, int milliseconds = 60000)
         {
