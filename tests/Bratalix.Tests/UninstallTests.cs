@@ -6,7 +6,15 @@ namespace Bratalix.Tests
 {
     public class UninstallTests
     {
-        private const string Menu = @"Software\Classes\*\shell\Scan with Bratalix";
+        /// <summary>
+        /// Read from the shell key's listing: this process's registry would keep a key it opened
+        /// while another process deletes it.
+        /// </summary>
+        private static bool MenuExists()
+        {
+            using (RegistryKey shell = Registry.CurrentUser.OpenSubKey(@"Software\Classes\*\shell"))
+                return shell != null && shell.GetSubKeyNames().Any(name => name.ToLower() == "scan with bratalix");
+        }
 
         private static Process Run(string arguments)
         {
@@ -23,7 +31,7 @@ namespace Bratalix.Tests
             {
                 // A first launch of the program adds the right-click menu, the startup entry and its files.
                 Process first = Run("");
-                Assert.True(App.Pump(() => tasks.FindTask("Bratalix") != null && Registry.CurrentUser.OpenSubKey(Menu) != null && File.Exists(Path.Combine(data, "Data_Trusted.Bratalix")), 60000));
+                Assert.True(App.Pump(() => tasks.FindTask("Bratalix") != null && MenuExists() && File.Exists(Path.Combine(data, "Data_Trusted.Bratalix")), 60000));
                 first.Kill();
                 first.WaitForExit();
 
@@ -32,9 +40,7 @@ namespace Bratalix.Tests
                 Assert.True(App.Pump(() => tasks.FindTask("Bratalix_Uninstall") == null && Directory.GetFiles(data).Length == 0, 60000));
                 Assert.Null(tasks.FindTask("Bratalix"));
             }
-            // Read from the shell key: this process's registry keeps keys it opened before.
-            using (RegistryKey shell = Registry.CurrentUser.OpenSubKey(@"Software\Classes\*\shell"))
-                Assert.DoesNotContain("scan with bratalix", shell.GetSubKeyNames().Select(name => name.ToLower()));
+            Assert.False(MenuExists());
             // The program's own settings (its user.config) are back to their defaults.
             string settings = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bratalix"), "user.config", SearchOption.AllDirectories).Single();
             Assert.DoesNotContain("currentUser", File.ReadAllText(settings));
