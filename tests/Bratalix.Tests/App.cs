@@ -17,12 +17,21 @@ namespace Bratalix.Tests
     {
         public const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
+        /// <summary>Where the Explorer stand-in writes what it was asked to show (set once: the environment is not changed while threads run).</summary>
+        private static readonly string ExplorerLog = Path.Combine(Path.GetTempPath(), "explorer-" + Guid.NewGuid().ToString("N"));
+
         static App()
         {
+            Environment.SetEnvironmentVariable("EXPLORER_LOG", ExplorerLog);
             // libgdiplus lists a private font collection's families but cannot draw with them, and
             // painting labels in those fonts can throw; without a handler Mono then ends the
             // application. The handler keeps the forms open and the exceptions are collected.
             Application.ThreadException += (s, e) => Errors.Add(e.Exception);
+            Settings.Default.SettingsLoaded += (s, e) =>
+            {
+                if (service != null)
+                    PointAtService(s, e);
+            };
         }
 
         /// <summary>Exceptions thrown by the program's handlers while the message loop ran.</summary>
@@ -35,7 +44,13 @@ namespace Bratalix.Tests
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 form.Dispose();
             Errors.Clear();
-            Settings.Default.Reset();
+            service = null;
+            // Every user setting back to its default (Mono's Reset leaves saved values in place).
+            foreach (System.Configuration.SettingsProperty property in Settings.Default.Properties)
+            {
+                if (property.Attributes[typeof(System.Configuration.UserScopedSettingAttribute)] != null)
+                    Settings.Default[property.Name] = System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString((string)property.DefaultValue);
+            }
             Settings.Default.FirstLaunch = firstLaunch;
             Settings.Default.RealtimeProtectionLastScan = DateTime.Today;
             Settings.Default.Save();
@@ -56,10 +71,26 @@ namespace Bratalix.Tests
             // to the new window.
             Pump(() => false, 500);
             var main = new BratalixMain();
+            FixLabelSizes(main);
             main.Show();
             // The first process-monitor pass starts at once; it is let finish first.
             Pump(() => !Get<bool>(main, "firstRun") && !Get<System.ComponentModel.BackgroundWorker>(main, "WorkerProcMon").IsBusy);
             return main;
+        }
+
+        /// <summary>
+        /// libgdiplus cannot measure text in a private font collection's families (Font.Height
+        /// fails and measured heights are at times garbage), so an auto-sized label can grow past
+        /// what X allows, and painting it fails over and over. The labels keep their designer sizes.
+        /// </summary>
+        public static void FixLabelSizes(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                if (control is Label)
+                    control.AutoSize = false;
+                FixLabelSizes(control);
+            }
         }
 
         public static object Call(object target, string method, params object[] args)
@@ -93,13 +124,22 @@ namespace Bratalix.Tests
             server = new ScanServer(FreePort(), keys.ToDictionary(k => k.Key, k => k.Limit));
             server.Start();
             BratalixMain main = Start();
-            // The settings are pointed at the stand-in in memory; TimerArguments' Reload would undo it.
-            Get<System.Windows.Forms.Timer>(main, "TimerArguments").Stop();
-            Settings.Default["API_URL"] = server.FilesUrl;
-            Settings.Default["API_URL_LARGEFILE"] = server.FilesUrl + "/upload_url";
-            Settings.Default["browserURL"] = server.Address + "/gui/file";
-            Settings.Default["uploadTimeOut"] = 1;
+            // The application-scoped settings are pointed at the stand-in in memory, again each
+            // time the settings are loaded (TimerArguments reloads them).
+            service = server;
+            _ = Settings.Default.API_URL;
+            PointAtService(null, null);
             return main;
+        }
+
+        private static ScanServer service;
+
+        private static void PointAtService(object sender, EventArgs e)
+        {
+            Settings.Default.PropertyValues["API_URL"].PropertyValue = service.FilesUrl;
+            Settings.Default.PropertyValues["API_URL_LARGEFILE"].PropertyValue = service.FilesUrl + "/upload_url";
+            Settings.Default.PropertyValues["browserURL"].PropertyValue = service.Address + "/gui/file";
+            Settings.Default.PropertyValues["uploadTimeOut"].PropertyValue = 1;
         }
 
         /// <summary>Starts a scan through its card's button (if given) and pumps until it has finished.</summary>
@@ -111,22 +151,26 @@ namespace Bratalix.Tests
             Assert.True(Pump(() => !retry.Enabled && !Get<bool>(main, "scanInProgress"), 240000), "the scan did not finish");
         }
 
-        /// <summary>Answers the open file dialog with the given files, through its own Open button.</summary>
+        /// <summary>Answers the file dialog with the given files, through its own Open button, once it shows.</summary>
         public static void ChooseFiles(FileDialog dialog, params string[] files)
         {
-            System.Threading.Timer timer = null;
-            timer = new System.Threading.Timer(_ =>
+            bool answered = false;
+            var timer = new System.Windows.Forms.Timer { Interval = 300 };
+            timer.Tick += (s, e) =>
             {
                 var form = (Form)typeof(FileDialog).GetField("form", Any).GetValue(dialog);
-                if (form == null || !form.Visible)
-                    return;
-                timer.Dispose();
-                form.BeginInvoke(new System.Action(() =>
+                if (answered || form == null || !form.Visible)
                 {
-                    ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(dialog)).Text = string.Join(" ", files.Select(f => "\"" + f + "\""));
-                    typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Any).Invoke(dialog, new object[] { null, EventArgs.Empty });
-                }));
-            }, null, 200, 200);
+                    // One showing of the dialog is answered; the timer ends once it closed.
+                    if (answered && (form == null || !form.Visible))
+                        timer.Dispose();
+                    return;
+                }
+                answered = true;
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(dialog)).Text = string.Join(" ", files.Select(f => "\"" + f + "\""));
+                typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Any).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            };
+            timer.Start();
         }
 
         public static int FreePort()
@@ -150,12 +194,11 @@ namespace Bratalix.Tests
         /// <summary>Runs the action and returns what the Explorer stand-in (stubs/explorer.exe) was asked to show.</summary>
         public static string Explorer(System.Action action)
         {
-            string log = Path.Combine(Path.GetTempPath(), "explorer-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("EXPLORER_LOG", log);
+            long before = File.Exists(ExplorerLog) ? new FileInfo(ExplorerLog).Length : 0;
             action();
-            Pump(() => File.Exists(log), 10000);
+            Pump(() => File.Exists(ExplorerLog) && new FileInfo(ExplorerLog).Length > before, 10000);
             Pump(() => false, 200);
-            return File.Exists(log) ? File.ReadAllText(log).Trim() : null;
+            return File.Exists(ExplorerLog) ? File.ReadAllText(ExplorerLog).Substring((int)before).Trim() : null;
         }
 
         /// <summary>Pumps the message loop until the condition holds or the time runs out.</summary>
@@ -180,22 +223,41 @@ namespace Bratalix.Tests
     /// </summary>
     internal sealed class MessageBoxes : IDisposable
     {
-        private readonly System.Threading.Timer timer;
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+        private readonly HashSet<Form> answered = new HashSet<Form>();
 
+        /// <remarks>
+        /// The timer ticks on the test's thread, also inside a box's own modal loop there; a box
+        /// that a worker thread shows is closed through BeginInvoke.
+        /// </remarks>
         public MessageBoxes(DialogResult answer = DialogResult.OK)
         {
-            timer = new System.Threading.Timer(_ =>
+            timer.Tick += (s, e) =>
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.IsHandleCreated && !f.IsDisposed).ToList())
+                List<Form> boxes;
+                try
                 {
-                    if (box.Tag != null)
-                        continue;
-                    box.Tag = answer;
-                    lock (Texts)
-                        Texts.Add((string)box.GetType().GetField("msgbox_text", App.Any).GetValue(box));
-                    box.BeginInvoke(new System.Action(() => box.DialogResult = answer));
+                    boxes = Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.IsHandleCreated && !f.IsDisposed && f.Visible).ToList();
                 }
-            }, null, 100, 100);
+                catch (InvalidOperationException)
+                {
+                    return; // the list changed meanwhile
+                }
+                foreach (Form box in boxes)
+                {
+                    if (answered.Add(box))
+                        Texts.Add((string)box.GetType().GetField("msgbox_text", App.Any).GetValue(box));
+                    try
+                    {
+                        box.BeginInvoke(new System.Action(() => box.DialogResult = answer));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // closed meanwhile
+                    }
+                }
+            };
+            timer.Start();
         }
 
         public List<string> Texts { get; } = new List<string>();
