@@ -142,6 +142,13 @@ namespace Bratalix.Tests
             Settings.Default.PropertyValues["uploadTimeOut"].PropertyValue = 1;
         }
 
+        /// <summary>Runs one process-monitor pass as TimerProcesses does, and waits for it.</summary>
+        public static void Pass(BratalixMain main)
+        {
+            Click(main, "TimerProcesses_Tick");
+            Assert.True(Pump(() => !Get<System.ComponentModel.BackgroundWorker>(main, "WorkerProcMon").IsBusy));
+        }
+
         /// <summary>Starts a scan through its card's button (if given) and pumps until it has finished.</summary>
         public static void Scan(BratalixMain main, string button)
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using GarteNix;
 using GarteNix.Properties;
 using ScanService;
@@ -152,6 +153,8 @@ namespace Bratalix.Tests
         {
             main = App.StartWithService(out server, ("key1", 100));
             using var boxes = new MessageBoxes();
+            using Process sleep = Process.Start("sleep", "600");
+            App.Pass(main);
             App.Click(main, "buttonShowProc_Click");
             string[] first = App.Get<List<string>>(main, "tempProcReviewNew")[0].Split(new[] { "<&>" }, StringSplitOptions.None);
 
@@ -161,6 +164,7 @@ namespace Bratalix.Tests
             Assert.Empty(boxes.Texts);
             Assert.Equal(new[] { first[0] }, History);
             Assert.True(App.Get<Panel>(main, "panelProcCheck").Visible);
+            sleep.Kill();
         }
 
         [Fact]
