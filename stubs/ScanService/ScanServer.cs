@@ -113,10 +113,10 @@ namespace ScanService
         private (int, string) Route(HttpListenerRequest request)
         {
             string path = request.Url.AbsolutePath.TrimEnd('/');
-            string post = request.HttpMethod == "POST" ? "POST" : "GET";
+            bool post = request.HttpMethod == "POST";
 
             // A one-off upload address needs no key: the address itself was handed to a key holder.
-            if (post == "POST" && path.StartsWith("/upload/"))
+            if (post && path.StartsWith("/upload/"))
             {
                 lock (sync)
                 {
@@ -136,9 +136,9 @@ namespace ScanService
                 return (404, Error("NotFoundError", "Not found"));
             string[] parts = path.Substring(FilesPath.Length).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (post == "POST" && parts.Length == 0)
+            if (post && parts.Length == 0)
                 return Upload(request);
-            if (post == "GET" && parts.Length == 1 && parts[0] == "upload_url")
+            if (!post && parts.Length == 1 && parts[0] == "upload_url")
             {
                 string address = "/upload/" + Guid.NewGuid().ToString("N");
                 lock (sync)
@@ -152,9 +152,9 @@ namespace ScanService
                     analysed.TryGetValue(parts[0].ToLowerInvariant(), out analysis);
                 if (analysis == null)
                     return (404, Error("NotFoundError", $"File \"{parts[0]}\" not found"));
-                if (post == "GET" && parts.Length == 1)
+                if (!post && parts.Length == 1)
                     return (200, Report(parts[0].ToLowerInvariant(), analysis));
-                if (post == "POST" && parts.Length == 2 && parts[1] == "analyse")
+                if (post && parts.Length == 2 && parts[1] == "analyse")
                     return (200, AnalysisId(Analyse(analysis.File, DateTime.UtcNow)));
             }
             return (404, Error("NotFoundError", "Not found"));

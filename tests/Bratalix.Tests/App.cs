@@ -25,17 +25,14 @@ namespace Bratalix.Tests
             Environment.SetEnvironmentVariable("EXPLORER_LOG", ExplorerLog);
             // libgdiplus lists a private font collection's families but cannot draw with them, and
             // painting labels in those fonts can throw; without a handler Mono then ends the
-            // application. The handler keeps the forms open and the exceptions are collected.
-            Application.ThreadException += (s, e) => Errors.Add(e.Exception);
+            // application. The handler keeps the forms open.
+            Application.ThreadException += (s, e) => { };
             Settings.Default.SettingsLoaded += (s, e) =>
             {
                 if (service != null)
-                    PointAtService(s, e);
+                    PointAtService();
             };
         }
-
-        /// <summary>Exceptions thrown by the program's handlers while the message loop ran.</summary>
-        public static List<Exception> Errors { get; } = new List<Exception>();
 
         public static string DataPath => Application.UserAppDataPath;
 
@@ -43,7 +40,6 @@ namespace Bratalix.Tests
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 form.Dispose();
-            Errors.Clear();
             service = null;
             // Every user setting back to its default (Mono's Reset leaves saved values in place).
             foreach (System.Configuration.SettingsProperty property in Settings.Default.Properties)
@@ -59,9 +55,11 @@ namespace Bratalix.Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\*\shell\Scan with Bratalix", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false);
             Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").Dispose();
-            string tasks = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TaskScheduler");
-            if (Directory.Exists(tasks))
-                Directory.Delete(tasks, true);
+            using (var tasks = new Microsoft.Win32.TaskScheduler.TaskService())
+            {
+                foreach (Microsoft.Win32.TaskScheduler.Task task in tasks.AllTasks)
+                    tasks.RootFolder.DeleteTask(task.Name);
+            }
         }
 
         /// <summary>Creates and shows the main window as Program.Main does, and lets it load.</summary>
@@ -128,13 +126,13 @@ namespace Bratalix.Tests
             // time the settings are loaded (TimerArguments reloads them).
             service = server;
             _ = Settings.Default.API_URL;
-            PointAtService(null, null);
+            PointAtService();
             return main;
         }
 
         private static ScanServer service;
 
-        private static void PointAtService(object sender, EventArgs e)
+        private static void PointAtService()
         {
             Settings.Default.PropertyValues["API_URL"].PropertyValue = service.FilesUrl;
             Settings.Default.PropertyValues["API_URL_LARGEFILE"].PropertyValue = service.FilesUrl + "/upload_url";
@@ -222,6 +220,35 @@ namespace Bratalix.Tests
             return false;
         }
 
+    }
+
+    /// <summary>A folder of a test's own for its files, deleted with it.</summary>
+    internal sealed class TempFolder : IDisposable
+    {
+        public TempFolder()
+        {
+            Directory.CreateDirectory(FullName);
+        }
+
+        public string FullName { get; } = Path.Combine(Path.GetTempPath(), "bratalix-" + Guid.NewGuid().ToString("N"));
+
+        public string Write(string name, string content)
+        {
+            string path = Path.Combine(FullName, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        /// <summary>A file of the given length that holds no data (sparse where the file system allows).</summary>
+        public string Write(string name, long length)
+        {
+            string path = Path.Combine(FullName, name);
+            using (FileStream file = File.Create(path))
+                file.SetLength(length);
+            return path;
+        }
+
+        public void Dispose() => Directory.Delete(FullName, true);
     }
 
     /// <summary>

@@ -9,21 +9,16 @@ namespace Bratalix.Tests
     public class MonitorTests : IDisposable
     {
         private readonly Process sleep = Process.Start("sleep", "600");
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "bratalix-monitor-" + Guid.NewGuid().ToString("N"));
+        private readonly TempFolder folder = new TempFolder();
         private BratalixMain main;
         private ScanServer server;
-
-        public MonitorTests()
-        {
-            Directory.CreateDirectory(folder);
-        }
 
         public void Dispose()
         {
             sleep.Kill();
             main?.Dispose();
             server?.Dispose();
-            Directory.Delete(folder, true);
+            folder.Dispose();
         }
 
         private void Pass() => App.Pass(main);
@@ -172,8 +167,7 @@ namespace Bratalix.Tests
         [Fact]
         public void HiddenScanEndsWithThePopUp()
         {
-            string infected = Path.Combine(folder, "infected.txt");
-            File.WriteAllText(infected, ScanTests.Eicar);
+            string infected = folder.Write("infected.txt", ScanTests.Eicar);
             main = App.StartWithService(out server, ("key1", 100));
             main.Hide();
             App.ChooseFiles(App.Get<OpenFileDialog>(main, "OpenCustomFileDialog"), infected);
@@ -208,8 +202,7 @@ namespace Bratalix.Tests
         [Fact]
         public void CommandLineStartsHiddenAndTakesHandedOnArguments()
         {
-            string file = Path.Combine(folder, "handed.txt");
-            File.WriteAllText(file, "from a second launch");
+            string file = folder.Write("handed.txt", "from a second launch");
             main = App.StartWithService(out server, ("key1", 100));
             main.Dispose();
             main = new BratalixMain();

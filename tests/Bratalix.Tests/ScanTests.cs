@@ -9,35 +9,15 @@ namespace Bratalix.Tests
     {
         public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "bratalix-scan-" + Guid.NewGuid().ToString("N"));
+        private readonly TempFolder folder = new TempFolder();
         private ScanServer server;
         private BratalixMain main;
-
-        public ScanTests()
-        {
-            Directory.CreateDirectory(folder);
-        }
 
         public void Dispose()
         {
             main?.Dispose();
             server?.Dispose();
-            Directory.Delete(folder, true);
-        }
-
-        private string WriteFile(string name, string content)
-        {
-            string path = Path.Combine(folder, name);
-            File.WriteAllText(path, content);
-            return path;
-        }
-
-        private string WriteFile(string name, long length)
-        {
-            string path = Path.Combine(folder, name);
-            using (FileStream file = File.Create(path))
-                file.SetLength(length);
-            return path;
+            folder.Dispose();
         }
 
         private void ScanArgument(string path)
@@ -53,8 +33,8 @@ namespace Bratalix.Tests
         [Fact]
         public void CustomScanShowsTheDetectionAndTrustsIt()
         {
-            string infected = WriteFile("infected.txt", Eicar);
-            string clean = WriteFile("clean.txt", "nothing to see");
+            string infected = folder.Write("infected.txt", Eicar);
+            string clean = folder.Write("clean.txt", "nothing to see");
             main = App.StartWithService(out server, ("key1", 100));
             using var boxes = new MessageBoxes();
 
@@ -80,7 +60,7 @@ namespace Bratalix.Tests
         [Fact]
         public void CustomScanRefusesAFileOf650MB()
         {
-            string large = WriteFile("large.bin", 650L * 1048576);
+            string large = folder.Write("large.bin", 650L * 1048576);
             main = App.StartWithService(out server, ("key1", 100));
             using var boxes = new MessageBoxes();
 
@@ -95,7 +75,7 @@ namespace Bratalix.Tests
         [Fact]
         public void FilePathArgumentScansThatFile()
         {
-            string file = WriteFile("argument.txt", "from the right-click menu");
+            string file = folder.Write("argument.txt", "from the right-click menu");
             main = App.StartWithService(out server, ("key1", 100));
             using var boxes = new MessageBoxes();
 
@@ -125,8 +105,8 @@ namespace Bratalix.Tests
         [Fact]
         public void RecommendedScanCoversProcessesRunValuesAndTasks()
         {
-            string runFile = WriteFile("run.bin", "started at logon");
-            string taskFile = WriteFile("task.exe", "started by a task");
+            string runFile = folder.Write("run.bin", "started at logon");
+            string taskFile = folder.Write("task.exe", "started by a task");
             main = App.StartWithService(out server, ("key1", 1000));
             using (var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 run.SetValue("Test", "\"" + runFile + "\" /x");
@@ -187,7 +167,7 @@ namespace Bratalix.Tests
         [Fact]
         public void DetectionReportIsShownAgainAfterARestart()
         {
-            string infected = WriteFile("infected.txt", Eicar);
+            string infected = folder.Write("infected.txt", Eicar);
             main = App.StartWithService(out server, ("key1", 100));
             ScanArgument(infected);
             main.Dispose();
@@ -203,7 +183,7 @@ namespace Bratalix.Tests
         [Fact]
         public void EminentSelectionCountsOnlyTheChosenEngines()
         {
-            string executable = WriteFile("program.exe", "MZ and the rest of a program");
+            string executable = folder.Write("program.exe", "MZ and the rest of a program");
             main = App.StartWithService(out server, ("key1", 100));
 
             ScanArgument(executable);
@@ -218,7 +198,7 @@ namespace Bratalix.Tests
         public void ServiceAnswersDecideTheKeyAndTheReport()
         {
             // 429 on the first key: the scan goes on with the second.
-            string file = WriteFile("file.txt", "some text");
+            string file = folder.Write("file.txt", "some text");
             main = App.StartWithService(out server, ("limited", 0), ("spare", 100));
             using var boxes = new MessageBoxes();
             ScanArgument(file);
@@ -228,7 +208,7 @@ namespace Bratalix.Tests
             // 401 with the only key: the scan ends with its message.
             App.List(main, "listViewAPIKey").Items[1].Remove();
             App.List(main, "listViewAPIKey").Items[0].Text = "wrong";
-            ScanArgument(WriteFile("other.txt", "other text"));
+            ScanArgument(folder.Write("other.txt", "other text"));
             Assert.Equal(new[] { "Your API key(s) are not valid. Please update the key(s) from the Settings menu." }, boxes.Texts);
             Assert.Single(History);
         }
@@ -236,7 +216,7 @@ namespace Bratalix.Tests
         [Fact]
         public void StaleReportIsReanalysedWhenOldReportsAreNotFetched()
         {
-            string file = WriteFile("old.txt", "analysed long ago");
+            string file = folder.Write("old.txt", "analysed long ago");
             main = App.StartWithService(out server, ("key1", 100));
             server.Analyse(File.ReadAllBytes(file), DateTime.UtcNow.AddDays(-3));
 
@@ -251,7 +231,7 @@ namespace Bratalix.Tests
         [Fact]
         public void FileOf32MBGoesThroughTheUploadAddress()
         {
-            string large = WriteFile("large.bin", 32L * 1048576);
+            string large = folder.Write("large.bin", 32L * 1048576);
             main = App.StartWithService(out server, ("key1", 100));
             using var boxes = new MessageBoxes();
 

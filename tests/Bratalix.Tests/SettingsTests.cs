@@ -11,26 +11,14 @@ namespace Bratalix.Tests
         private static readonly Color On = Color.FromArgb(245, 250, 245);
         private static readonly Color Off = Color.FromArgb(230, 57, 70);
 
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "bratalix-settings-" + Guid.NewGuid().ToString("N"));
+        private readonly TempFolder folder = new TempFolder();
         private BratalixMain main;
-
-        public SettingsTests()
-        {
-            Directory.CreateDirectory(folder);
-        }
 
         public void Dispose()
         {
             App.HoldControl(false);
             main?.Dispose();
-            Directory.Delete(folder, true);
-        }
-
-        private string WriteFile(string name, string content)
-        {
-            string path = Path.Combine(folder, name);
-            File.WriteAllText(path, content);
-            return path;
+            folder.Dispose();
         }
 
         private ListView Show(string list, string button)
@@ -126,8 +114,8 @@ namespace Bratalix.Tests
         [Fact]
         public void TrustedFilesAreKeptUpToDate()
         {
-            string file = WriteFile("tool.exe", "version 1");
-            string moved = WriteFile("moved.exe", "version 1");
+            string file = folder.Write("tool.exe", "version 1");
+            string moved = folder.Write("moved.exe", "version 1");
             App.Reset();
             main = App.Start();
             ListView trusted = Show("listViewTrustedFiles", "buttonViewTrustedFiles_Click");
