@@ -41,12 +41,14 @@ namespace Bratalix.Tests
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 form.Dispose();
             service = null;
-            // Every user setting back to its default (Mono's Reset leaves saved values in place).
-            foreach (System.Configuration.SettingsProperty property in Settings.Default.Properties)
-            {
-                if (property.Attributes[typeof(System.Configuration.UserScopedSettingAttribute)] != null)
-                    Settings.Default[property.Name] = System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString((string)property.DefaultValue);
-            }
+            // Every user setting back to its default from a settings file of its own: the test
+            // host's and the program's user.config (Mono keeps them in a folder named after the
+            // assembly under LocalApplicationData\<company>) are deleted, so one that an earlier
+            // test host left empty or broken fails no later test.
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            foreach (string folder in Directory.Exists(local) ? Directory.GetDirectories(local).SelectMany(company => Directory.GetDirectories(company, "Bratalix*")) : Enumerable.Empty<string>())
+                Directory.Delete(folder, true);
+            Settings.Default.Reload();
             Settings.Default.FirstLaunch = firstLaunch;
             Settings.Default.RealtimeProtectionLastScan = DateTime.Today;
             Settings.Default.Save();
@@ -140,11 +142,16 @@ namespace Bratalix.Tests
             Settings.Default.PropertyValues["uploadTimeOut"].PropertyValue = 1;
         }
 
-        /// <summary>Runs one process-monitor pass as TimerProcesses does, and waits for it.</summary>
+        /// <summary>
+        /// Runs one process-monitor pass as TimerProcesses does, and waits for it. A pass that a
+        /// repaint started before, from the lists as they were then, is let finish first.
+        /// </summary>
         public static void Pass(BratalixMain main)
         {
+            var worker = Get<System.ComponentModel.BackgroundWorker>(main, "WorkerProcMon");
+            Assert.True(Pump(() => !worker.IsBusy));
             Click(main, "TimerProcesses_Tick");
-            Assert.True(Pump(() => !Get<System.ComponentModel.BackgroundWorker>(main, "WorkerProcMon").IsBusy));
+            Assert.True(Pump(() => !worker.IsBusy));
         }
 
         /// <summary>Starts a scan through its card's button (if given) and pumps until it has finished.</summary>

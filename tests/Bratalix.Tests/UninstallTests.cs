@@ -16,6 +16,13 @@ namespace Bratalix.Tests
                 return shell != null && shell.GetSubKeyNames().Any(name => name.ToLower() == "scan with bratalix");
         }
 
+        /// <summary>A value that the program saved in its own user.config.</summary>
+        private static string Saved(string name)
+        {
+            string settings = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bratalix"), "user.config", SearchOption.AllDirectories).Single();
+            return System.Xml.Linq.XDocument.Load(settings).Descendants("setting").Single(setting => (string)setting.Attribute("name") == name).Element("value").Value.Trim();
+        }
+
         private static Process Run(string arguments)
         {
             string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Bratalix.exe");
@@ -32,6 +39,7 @@ namespace Bratalix.Tests
                 // A first launch of the program adds the right-click menu, the startup entry and its files.
                 Process first = Run("");
                 Assert.True(App.Pump(() => tasks.FindTask("Bratalix") != null && MenuExists() && File.Exists(Path.Combine(data, "Data_Trusted.Bratalix")), 60000));
+                Assert.Equal(Environment.UserName, Saved("currentUser"));
                 first.Kill();
                 first.WaitForExit();
 
@@ -42,8 +50,8 @@ namespace Bratalix.Tests
             }
             Assert.False(MenuExists());
             // The program's own settings (its user.config) are back to their defaults.
-            string settings = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bratalix"), "user.config", SearchOption.AllDirectories).Single();
-            Assert.DoesNotContain("currentUser", File.ReadAllText(settings));
+            Assert.Equal("", Saved("currentUser"));
+            Assert.Equal("True", Saved("FirstLaunch"));
         }
     }
 }
