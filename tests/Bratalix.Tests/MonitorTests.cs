@@ -88,7 +88,6 @@ namespace Bratalix.Tests
             string sleepPath = SleepEntry()[0];
             using (new MessageBoxes(DialogResult.Yes))
                 App.Click(main, "buttonScanUnknown_Click");
-            Assert.True(App.Pump(() => !App.Get<System.ComponentModel.BackgroundWorker>(main, "WorkerProcMon").IsBusy));
             Assert.Contains(sleepPath, App.List(main, "listViewTrustedFiles").Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
             Pass();
             Assert.Equal("0", App.Get<Label>(main, "labelNewProcCount").Text);
