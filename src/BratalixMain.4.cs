@@ -89,8 +89,9 @@ namespace GarteNix
             ShowPotentialReviewButtons();
 
             // The tray notice only appears while the main window is hidden and at least one file
-            // was reported. With an empty report no notice is built.
-            if (!Visible && scanFinalReport.Count >= 1) // Only show when main form is not visible
+            // was reported, and for a quiet scan only when it found detections. With an empty
+            // report no notice is built.
+            if (!Visible && scanFinalReport.Count >= 1 && (!scanQuietly || scanFinalReportDetections > 0)) // Only show when main form is not visible
             {
                 if (!scanQuietly)
                 {
@@ -305,12 +306,10 @@ namespace GarteNix
                         // damaged header does not reset the selection to 0.
                         scanSelected = int.TryParse(fileEntries[0], out int candidateScanSelected) ? candidateScanSelected : scanSelected;
                         scanFinalReport = fileEntries.Skip(1).ToList();
-                        // This count holds only because the report is written only when there are
-                        // detections. SaveDetectionReport is called only from the red-label
-                        // branch, so every loaded line after the header is treated as a detection.
-                        // Example: a file with 4 lines gives scanSelected from line 1, 3 report
-                        // entries and 3 detections.
-                        scanFinalReportDetections = fileEntries.Length - 1; // First line is actually scan selection not detection
+                        // The report also holds the clean files of the scan, so only entries whose
+                        // result does not start with "0" count as detections, as when they were
+                        // scanned.
+                        scanFinalReportDetections = scanFinalReport.Count(s => s.Split("[&]", StringSplitOptions.None)[1][0].ToString() != "0");
                         ShowPotentialReviewButtons();
                     }
                 }

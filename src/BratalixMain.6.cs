@@ -151,8 +151,8 @@ namespace GarteNix
                             //root is same as Bratalix App
                             if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
                             {
-                                //break to avoid Warning: Infinite loop!
-                                break;
+                                //skip to avoid Warning: Infinite loop!
+                                continue;
                             }
 
                             // The SHA-256 alone is the key for duplicates. A second path with the
@@ -213,20 +213,20 @@ namespace GarteNix
                                         WshShell fileInfo = new WshShell();
                                         IWshShortcut shellInfo = (IWshShortcut)fileInfo.CreateShortcut(fPath);
 
-                                        // Only the .lnk file itself is hashed, not its target, but
-                                        // the target path is what gets stored and later uploaded.
-                                        // Links whose target is missing are skipped.
+                                        // The target is hashed, stored and later uploaded, not the
+                                        // .lnk file itself. Links whose target is missing are
+                                        // skipped.
                                         if (shellInfo.TargetPath != "" && System.IO.File.Exists(shellInfo.TargetPath))
                                         {
                                             string prcSHA = "";
-                                            try { prcSHA = Get_SHA256(fPath) ?? ""; } catch { prcSHA = ""; }
+                                            try { prcSHA = Get_SHA256(shellInfo.TargetPath) ?? ""; } catch { prcSHA = ""; }
                                             if (prcSHA != "") 
                                             {
                                                 //root is same as Bratalix App
                                                 if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
                                                 {
-                                                    //break to avoid Warning: Infinite loop!
-                                                    break;
+                                                    //skip to avoid Warning: Infinite loop!
+                                                    continue;
                                                 }
 
                                                 bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
@@ -252,8 +252,8 @@ namespace GarteNix
                                             //root is same as Bratalix App
                                             if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
                                             {
-                                                //break to avoid Warning: Infinite loop!
-                                                break;
+                                                //skip to avoid Warning: Infinite loop!
+                                                continue;
                                             }
 
                                             bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
@@ -300,8 +300,8 @@ namespace GarteNix
                                             //root is same as Bratalix App
                                             if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
                                             {
-                                                //break to avoid Warning: Infinite loop!
-                                                break;
+                                                //skip to avoid Warning: Infinite loop!
+                                                continue;
                                             }
 
                                             bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
@@ -359,8 +359,8 @@ namespace GarteNix
                                 //root is same as Bratalix App
                                 if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
                                 {
-                                    //break to avoid Warning: Infinite loop!
-                                    break;
+                                    //skip to avoid Warning: Infinite loop!
+                                    continue;
                                 }
 
                                 bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
@@ -388,11 +388,11 @@ namespace GarteNix
                             // Everything is cut at the first space after the first '.' that
                             // follows the last backslash. For example, "%windir%\\sys\\a.exe /x"
                             // becomes %windir%\sys\a.exe, and then environment variables are
-                            // expanded. The index walk expects a '.' after the last backslash.
-                            // Without one it runs past the end and throws.
+                            // expanded. Without a '.' after the last backslash the walk stops
+                            // at the last character and the whole text is kept.
                             string cleanedTaskEntry = taskEntry.Replace("\"", "");
                             int SRC = cleanedTaskEntry.LastIndexOf(@"\"); // SRC = System Root Character
-                            do { SRC = SRC + 1; } while (cleanedTaskEntry[SRC].ToString() != ".");
+                            do { SRC = SRC + 1; } while (SRC < cleanedTaskEntry.Length - 1 && cleanedTaskEntry[SRC].ToString() != ".");
                             int EXR = SRC; //end of root folder
                             do
                             {
@@ -413,8 +413,8 @@ namespace GarteNix
                                 //root is same as Bratalix App
                                 if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
                                 {
-                                    //break to avoid Warning: Infinite loop!
-                                    break;
+                                    //skip to avoid Warning: Infinite loop!
+                                    continue;
                                 }
 
                                 bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
@@ -629,8 +629,7 @@ namespace GarteNix
                                 report = new Tuple<int, int, string, string, string, string, string>(resultCounter, detectionList.Count, eFile, "-", "-", "uploading", "-");
                                 WorkerScan.ReportProgress(80, report);
                                 // Uploads use the path stored in the entry. For a startup .lnk
-                                // that is the target, while the hash was taken from the link, so
-                                // the polled hash and the uploaded file can differ.
+                                // that is the target, whose hash is the one polled.
                                 string retryFupload = UploadFile(eFile, APIkey);
                                 if (retryFupload == "Complete")
                                 {
@@ -706,17 +705,14 @@ namespace GarteNix
                                 }
                                 else if (tempAPIList.Count > 1)
                                 {
-                                    // The next key is chosen by index before index 0 is removed.
-                                    // As a result apiCounter may point one position past the new
-                                    // list. APIkey keeps the chosen key. Entry 0 is dropped even
-                                    // when it is not the rejected key.
-                                    if (apiCounter == tempAPIList.Count - 1)
+                                    // The rejected key is removed, and the key that moves into
+                                    // its place (or the first, after the last) is used next.
+                                    tempAPIList.RemoveAt(apiCounter);
+                                    if (apiCounter == tempAPIList.Count)
                                     {
                                         apiCounter = 0;
                                     }
-                                    else { apiCounter++; }
                                     APIkey = tempAPIList[apiCounter];
-                                    tempAPIList.RemoveAt(0);
                                 }
 
                             }

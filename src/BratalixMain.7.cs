@@ -154,7 +154,7 @@ namespace GarteNix
 
         /// <summary>
         /// Runs on the UI thread. UserState carries (index, total, path, result,
-        /// link(&amp;)result(&amp;)key, status text, analysis age).
+        /// sha(&amp;)analysis age(&amp;)key, status text, engine names).
         /// </summary>
         private void WorkerScan_ProgressChanged(object? sender, ProgressChangedEventArgs e)
         {

@@ -57,6 +57,7 @@ namespace Bratalix.Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\*\shell\Scan with Bratalix", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false);
             Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").Dispose();
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", false);
             using (var tasks = new Microsoft.Win32.TaskScheduler.TaskService())
             {
                 foreach (Microsoft.Win32.TaskScheduler.Task task in tasks.AllTasks)

@@ -196,6 +196,8 @@ namespace Bratalix.Tests
             Assert.True(App.Pump(() => !App.Get<bool>(main, "scanInProgress"), 240000));
             Assert.Equal(DateTime.Today, Settings.Default.RealtimeProtectionLastScan);
             Assert.NotEmpty(App.List(main, "listViewHistory").Items);
+            // Nothing was found, so no pop-up.
+            Assert.Null(Application.OpenForms["BratalixNotify"]);
         }
 
         [Fact]

@@ -106,15 +106,31 @@ namespace Bratalix.Tests
         public void RecommendedScanCoversProcessesRunValuesAndTasks()
         {
             string runFile = folder.Write("run.bin", "started at logon");
+            string onceFile = folder.Write("once.bin", "started once at logon");
             string taskFile = folder.Write("task.exe", "started by a task");
+            string own = "\"" + Application.ExecutablePath + "\"";
             main = App.StartWithService(out server, ("key1", 1000));
+            // The program's own entry comes before the other in one of the two keys, whatever
+            // order the values are listed in; it is skipped, not the rest.
             using (var run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            {
+                run.SetValue("A", own);
                 run.SetValue("Test", "\"" + runFile + "\" /x");
+            }
+            using (var runOnce = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce"))
+            {
+                runOnce.SetValue("A", "\"" + onceFile + "\"");
+                runOnce.SetValue("Test", own);
+            }
             using (var tasks = new Microsoft.Win32.TaskScheduler.TaskService())
             {
                 var task = tasks.NewTask();
                 task.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(taskFile, "/y"));
                 tasks.RootFolder.RegisterTaskDefinition("Test", task);
+                // A program without an extension after the last backslash ends no scan.
+                task = tasks.NewTask();
+                task.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(@"C:\Tools\cleanup"));
+                tasks.RootFolder.RegisterTaskDefinition("NoExtension", task);
             }
             using var boxes = new MessageBoxes();
 
@@ -122,7 +138,9 @@ namespace Bratalix.Tests
 
             Assert.Empty(boxes.Texts);
             Assert.Contains(runFile, History);
+            Assert.Contains(onceFile, History);
             Assert.Contains(taskFile, History);
+            Assert.DoesNotContain(Application.ExecutablePath, History);
             Assert.Contains(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, History);
             App.Click(main, "buttonScanLeftReview_Click");
             Assert.True(App.Get<Panel>(main, "panelNoDetections").Visible);
@@ -168,12 +186,15 @@ namespace Bratalix.Tests
         public void DetectionReportIsShownAgainAfterARestart()
         {
             string infected = folder.Write("infected.txt", Eicar);
+            string clean = folder.Write("clean.txt", "nothing to see");
             main = App.StartWithService(out server, ("key1", 100));
-            ScanArgument(infected);
+            App.ChooseFiles(App.Get<OpenFileDialog>(main, "OpenCustomFileDialog"), infected, clean);
+            App.Scan(main, "buttonScanRight_Click");
             main.Dispose();
 
             main = App.Start();
 
+            Assert.Equal(1, App.Get<int>(main, "scanFinalReportDetections"));
             App.Click(main, "labelScan_Click");
             Assert.True(App.Get<PictureBox>(main, "buttonScanRightReview").Visible);
             App.Click(main, "buttonScanRightReview_Click");
@@ -197,16 +218,19 @@ namespace Bratalix.Tests
         [Fact]
         public void ServiceAnswersDecideTheKeyAndTheReport()
         {
-            // 429 on the first key: the scan goes on with the second.
+            // 429 on the first key, 401 on the second, 429 on the third: the scan goes on with the
+            // fourth.
             string file = folder.Write("file.txt", "some text");
-            main = App.StartWithService(out server, ("limited", 0), ("spare", 100));
+            main = App.StartWithService(out server, ("limited", 0), ("rejected", 0), ("limited2", 0), ("spare", 100));
+            App.List(main, "listViewAPIKey").Items[1].Text = "wrong";
             using var boxes = new MessageBoxes();
             ScanArgument(file);
             Assert.Empty(boxes.Texts);
-            Assert.Equal(new[] { "0", "1" }, App.List(main, "listViewAPIKey").Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
+            Assert.Equal(new[] { "0", "0", "0", "1" }, App.List(main, "listViewAPIKey").Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
 
             // 401 with the only key: the scan ends with its message.
-            App.List(main, "listViewAPIKey").Items[1].Remove();
+            while (App.List(main, "listViewAPIKey").Items.Count > 1)
+                App.List(main, "listViewAPIKey").Items[1].Remove();
             App.List(main, "listViewAPIKey").Items[0].Text = "wrong";
             ScanArgument(folder.Write("other.txt", "other text"));
             Assert.Equal(new[] { "Your API key(s) are not valid. Please update the key(s) from the Settings menu." }, boxes.Texts);
