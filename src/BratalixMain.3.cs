@@ -607,6 +607,7 @@ namespace GarteNix
                         {
                             MessageBox.Show("You cannot scan files larger than 650MB.", "Bratalix", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             scanInProgress = false;
+                            NotifyIconBratalix.Text = "Bratalix";
                             StartProcMonUpdate();
                             return;
                         }
@@ -617,6 +618,7 @@ namespace GarteNix
                     // cancel the scan
                     runningFileDialog = false;
                     scanInProgress = false;
+                    NotifyIconBratalix.Text = "Bratalix";
                     StartProcMonUpdate();
                     return;
                 }

@@ -373,7 +373,7 @@ namespace GarteNix
             // The header band covers the top 71% of the panel height.
             int headerHeight = (int)(panelSettings.Height * 0.71);
 
-            Brush headerBrush = new SolidBrush(Color.FromArgb(170, 220, 230));
+            using Brush headerBrush = new SolidBrush(Color.FromArgb(170, 220, 230));
             e.Graphics.FillRectangle(headerBrush, 0, 0, fullWidth, headerHeight);
         }
 

@@ -585,6 +585,8 @@ namespace GarteNix
                     }
                 }
 
+                process.Dispose();
+
                 // PROCMON FIRST RUN - BETTER RESPONSIVENESS 
                 if (firstRun == true)
                 {
@@ -681,8 +683,7 @@ namespace GarteNix
             int width = panelDetection.Width;
             // Only the top 85% of the panel's height is filled, so a strip stays at the bottom.
             int height = (int)(panelDetection.Height * 0.85);
-            // A new brush is created on every paint and not disposed.
-            Brush myNewColor = new SolidBrush(Color.FromArgb(230, 57, 70));
+            using Brush myNewColor = new SolidBrush(Color.FromArgb(230, 57, 70));
             e.Graphics.FillRectangle(myNewColor, 0, 0, width, height);
         }
 
@@ -751,7 +752,7 @@ namespace GarteNix
         {
             int width = panelProcCheck.Width;
             int height = (int)(panelProcCheck.Height * 0.85);
-            Brush myNewColor = new SolidBrush(Color.FromArgb(170, 220, 230));
+            using Brush myNewColor = new SolidBrush(Color.FromArgb(170, 220, 230));
             e.Graphics.FillRectangle(myNewColor, 0, 0, width, height);
         }
 
@@ -816,7 +817,7 @@ namespace GarteNix
         {
             int width = panelNoDetections.Width;
             int height = (int)(panelNoDetections.Height * 0.85);
-            Brush myNewColor = new SolidBrush(Color.FromArgb(170, 220, 230));
+            using Brush myNewColor = new SolidBrush(Color.FromArgb(170, 220, 230));
             e.Graphics.FillRectangle(myNewColor, 0, 0, width, height);
         }
 

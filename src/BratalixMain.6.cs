@@ -506,7 +506,7 @@ namespace GarteNix
                     {
                         if (WorkerScan.CancellationPending == true) { e.Cancel = true; return; }
 
-                        var client = new RestClient(Settings.Default.API_URL + "/" + prcSHA);
+                        using var client = new RestClient(Settings.Default.API_URL + "/" + prcSHA);
                         var request = new RestRequest("", Method.Get);
 
                         request.AddHeader(Settings.Default.Config_API_Header_Format_1, Settings.Default.Config_API_Header_Format_2);

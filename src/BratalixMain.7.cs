@@ -713,14 +713,14 @@ namespace GarteNix
                         // Creating the shell and command keys under Classes\* in the current
                         // user's hive adds the Explorer menu entry for every file type without
                         // needing admin rights.
-                        _ = startKey.CreateSubKey(@"Software\Classes\*\shell\Scan with Bratalix", true);
-                        _ = startKey.CreateSubKey(@"Software\Classes\*\shell\Scan with Bratalix\command", true);
-                        RegistryKey? viewKey = startKey.OpenSubKey(@"Software\Classes\*\shell\Scan with Bratalix", true);
+                        startKey.CreateSubKey(@"Software\Classes\*\shell\Scan with Bratalix", true)?.Dispose();
+                        startKey.CreateSubKey(@"Software\Classes\*\shell\Scan with Bratalix\command", true)?.Dispose();
+                        using RegistryKey? viewKey = startKey.OpenSubKey(@"Software\Classes\*\shell\Scan with Bratalix", true);
                         if (viewKey != null)
                         {
                             viewKey.SetValue(@"Icon", @"""" + Application.ExecutablePath + @"""");
                         }
-                        RegistryKey? actionKey = startKey.OpenSubKey(@"Software\Classes\*\shell\Scan with Bratalix\command", true);
+                        using RegistryKey? actionKey = startKey.OpenSubKey(@"Software\Classes\*\shell\Scan with Bratalix\command", true);
                         if (actionKey != null)
                         {
                             // The default value is the command line; "%1" is replaced by the
