@@ -222,16 +222,17 @@ namespace Bratalix.Tests
             // fourth.
             string file = folder.Write("file.txt", "some text");
             main = App.StartWithService(out server, ("limited", 0), ("rejected", 0), ("limited2", 0), ("spare", 100));
-            App.List(main, "listViewAPIKey").Items[1].Text = "wrong";
+            ListView keys = App.List(main, "listViewAPIKey");
+            keys.Items[1].Text = "wrong";
             using var boxes = new MessageBoxes();
             ScanArgument(file);
             Assert.Empty(boxes.Texts);
-            Assert.Equal(new[] { "0", "0", "0", "1" }, App.List(main, "listViewAPIKey").Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
+            Assert.Equal(new[] { "0", "0", "0", "1" }, keys.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
 
             // 401 with the only key: the scan ends with its message.
-            while (App.List(main, "listViewAPIKey").Items.Count > 1)
-                App.List(main, "listViewAPIKey").Items[1].Remove();
-            App.List(main, "listViewAPIKey").Items[0].Text = "wrong";
+            while (keys.Items.Count > 1)
+                keys.Items[1].Remove();
+            keys.Items[0].Text = "wrong";
             ScanArgument(folder.Write("other.txt", "other text"));
             Assert.Equal(new[] { "Your API key(s) are not valid. Please update the key(s) from the Settings menu." }, boxes.Texts);
             Assert.Single(History);
