@@ -120,18 +120,18 @@ namespace GarteNix
                                 // without a message.
                                 if (data.Length == 4 && storedFile == "Data_Trusted")
                                 {
-                                    ListViewItem weeItem = new ListViewItem(data);
-                                    lvName.Items.Add(weeItem);
+                                    ListViewItem newItem = new ListViewItem(data);
+                                    lvName.Items.Add(newItem);
                                 }
                                 else if (data.Length == 5 && storedFile == "Data_History")
                                 {
-                                    ListViewItem weeItem = new ListViewItem(data);
-                                    lvName.Items.Add(weeItem);
+                                    ListViewItem newItem = new ListViewItem(data);
+                                    lvName.Items.Add(newItem);
                                 }
                                 else if (data.Length == 2 && storedFile == "Data_API")
                                 {
-                                    ListViewItem weeItem = new ListViewItem(data);
-                                    lvName.Items.Add(weeItem);
+                                    ListViewItem newItem = new ListViewItem(data);
+                                    lvName.Items.Add(newItem);
                                 }
                             }
                         }
@@ -211,8 +211,8 @@ namespace GarteNix
         private void addFileToolStripMenuItem_Click(object sender, EventArgs e)
         {
             OpenCustomFileDialog.Title = "Choose file(s) to trust";
-            DialogResult haxor = OpenCustomFileDialog.ShowDialog();
-            if (haxor == DialogResult.OK)
+            DialogResult dialogResult = OpenCustomFileDialog.ShowDialog();
+            if (dialogResult == DialogResult.OK)
             {
                 foreach (string file in OpenCustomFileDialog.FileNames)
                 {
@@ -231,7 +231,7 @@ namespace GarteNix
 
                     foreach (ListViewItem currentItem in listViewTrustedFiles.Items)
                     {
-                        string oldString = currentItem.SubItems[1].Text;
+                        string oldPath = currentItem.SubItems[1].Text;
                         string oldSHA2Key = currentItem.SubItems[3].Text;
                         // Trusted hashes are compared case-insensitively; paths are compared
                         // exactly, case included.
@@ -239,7 +239,7 @@ namespace GarteNix
                         {
                             hashFound = true;
                         }
-                        if (oldString == file)
+                        if (oldPath == file)
                         {
                             nameFound = true;
                         }
@@ -247,17 +247,17 @@ namespace GarteNix
                     if (!hashFound && !nameFound)
                     {
                         // RESTORE EVERYTHING AS PER USUAL
-                        ListViewItem weeItem = new ListViewItem();
-                        weeItem.Text = Path.GetFileNameWithoutExtension(file);
-                        weeItem.SubItems.Add(file);
-                        weeItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
+                        ListViewItem newItem = new ListViewItem();
+                        newItem.Text = Path.GetFileNameWithoutExtension(file);
+                        newItem.SubItems.Add(file);
+                        newItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
                         // The file is hashed a second time here rather than reusing newSHA2Key; if
                         // the file changes between the two reads, the stored hash differs from the
                         // one that was checked.
-                        weeItem.SubItems.Add(Get_SHA256(file));
+                        newItem.SubItems.Add(Get_SHA256(file));
                         // New entries go to the top of the list, and the list is saved straight
                         // away so the file matches what is shown.
-                        listViewTrustedFiles.Items.Insert(0, weeItem);
+                        listViewTrustedFiles.Items.Insert(0, newItem);
                         SaveFileData(listViewTrustedFiles, "Data_Trusted");
                     }
                     else if (hashFound & nameFound)
@@ -267,8 +267,8 @@ namespace GarteNix
 
                     else if (hashFound && !nameFound)
                     {
-                        DialogResult rta = MessageBox.Show("It seems like this application changed its location since you added it last time. Do you want to update the path?", "Bratalix", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (rta == DialogResult.Yes)
+                        DialogResult answer = MessageBox.Show("It seems like this application changed its location since you added it last time. Do you want to update the path?", "Bratalix", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                        if (answer == DialogResult.Yes)
                         {
                             // Removing from Items while a foreach enumerates it changes the
                             // collection during the loop. The match here is case-sensitive, unlike
@@ -282,12 +282,12 @@ namespace GarteNix
                             }
 
                             // RESTORE EVERYTHING AS PER USUAL
-                            ListViewItem weeItem = new ListViewItem();
-                            weeItem.Text = Path.GetFileNameWithoutExtension(file);
-                            weeItem.SubItems.Add(file);
-                            weeItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
-                            weeItem.SubItems.Add(Get_SHA256(file));
-                            listViewTrustedFiles.Items.Insert(0, weeItem);
+                            ListViewItem newItem = new ListViewItem();
+                            newItem.Text = Path.GetFileNameWithoutExtension(file);
+                            newItem.SubItems.Add(file);
+                            newItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
+                            newItem.SubItems.Add(Get_SHA256(file));
+                            listViewTrustedFiles.Items.Insert(0, newItem);
                             SaveFileData(listViewTrustedFiles, "Data_Trusted");
                         }
 
@@ -296,8 +296,8 @@ namespace GarteNix
 
                     else if (!hashFound & nameFound)
                     {
-                        DialogResult rta = MessageBox.Show("It seems like this application changed or updated since you added it last time. Do you want to update the identifier?", "Bratalix", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                        if (rta == DialogResult.Yes)
+                        DialogResult answer = MessageBox.Show("It seems like this application changed or updated since you added it last time. Do you want to update the identifier?", "Bratalix", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                        if (answer == DialogResult.Yes)
                         {
                             foreach (ListViewItem currentItem in listViewTrustedFiles.Items)
                             {
@@ -308,12 +308,12 @@ namespace GarteNix
                             }
 
                             // RESTORE EVERYTHING AS PER USUAL
-                            ListViewItem weeItem = new ListViewItem();
-                            weeItem.Text = Path.GetFileNameWithoutExtension(file);
-                            weeItem.SubItems.Add(file);
-                            weeItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
-                            weeItem.SubItems.Add(Get_SHA256(file));
-                            listViewTrustedFiles.Items.Insert(0, weeItem);
+                            ListViewItem newItem = new ListViewItem();
+                            newItem.Text = Path.GetFileNameWithoutExtension(file);
+                            newItem.SubItems.Add(file);
+                            newItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
+                            newItem.SubItems.Add(Get_SHA256(file));
+                            listViewTrustedFiles.Items.Insert(0, newItem);
                             SaveFileData(listViewTrustedFiles, "Data_Trusted");
                         }
                     }
@@ -461,8 +461,8 @@ namespace GarteNix
             int localProcCount = 0;
             int localSafeCount = 0;
             int localDangCount = 0;
-            string DangStuff = "";
-            string SafeStuff = "";
+            string dangerousNames = "";
+            string safeNames = "";
 
             // procReviewNewBG is filled on the worker thread. The UI copies it into procReviewNew
             // only in RunWorkerCompleted after a pass that ended normally, so a cancelled or
@@ -515,20 +515,20 @@ namespace GarteNix
                                         {
                                             localSafeCount++;
                                             procFound = true;
-                                            // SafeStuff TOOLTIP
-                                            if (SafeStuff.Length == 0)
+                                            // safeNames TOOLTIP
+                                            if (safeNames.Length == 0)
                                             {
-                                                SafeStuff = Path.GetFileNameWithoutExtension(tempFilePath);
+                                                safeNames = Path.GetFileNameWithoutExtension(tempFilePath);
                                                 break;
                                             }
                                             else
                                             {
-                                                if (SafeStuff.Length < 1)
+                                                if (safeNames.Length < 1)
                                                     break;
                                                 else
                                                 {
                                                     // WITH COMMA
-                                                    SafeStuff += ", " + Path.GetFileNameWithoutExtension(tempFilePath);
+                                                    safeNames += ", " + Path.GetFileNameWithoutExtension(tempFilePath);
                                                     break;
                                                 }
                                             }
@@ -545,27 +545,27 @@ namespace GarteNix
                                         string[] HistoryItemSplit = HistoryItem.Split("{&}", StringSplitOptions.None);
                                         // History entries are "hash{&}flag". A hash counts here
                                         // only when the flag is "true", and the match goes into
-                                        // the third count and the DangStuff tooltip. An entry with
+                                        // the third count and the dangerousNames tooltip. An entry with
                                         // no "{&}" gives a one-element array, so reading index 1
                                         // throws and ends the worker with an error.
-                                        if (HistoryItemSplit[0].ToLower() == checksum.ToLower() && HistoryItemSplit[1].ToLower() == "true") // HISTORYLIST HAS CLEAN AND GIVEN HASH
+                                        if (HistoryItemSplit[0].ToLower() == checksum.ToLower() && HistoryItemSplit[1].ToLower() == "true") // HISTORYLIST HAS DETECTED AND GIVEN HASH
                                         {
                                             localDangCount++;
                                             histFound = true;
-                                            // DangStuff TOOLTIP
-                                            if (DangStuff.Length == 0)
+                                            // dangerousNames TOOLTIP
+                                            if (dangerousNames.Length == 0)
                                             {
-                                                DangStuff = Path.GetFileNameWithoutExtension(tempFilePath);
+                                                dangerousNames = Path.GetFileNameWithoutExtension(tempFilePath);
                                                 break;
                                             }
                                             else
                                             {
-                                                if (DangStuff.Length < 1)
+                                                if (dangerousNames.Length < 1)
                                                     break;
                                                 else
                                                 {
                                                     // WITH COMMA
-                                                    DangStuff += ", " + Path.GetFileNameWithoutExtension(tempFilePath);
+                                                    dangerousNames += ", " + Path.GetFileNameWithoutExtension(tempFilePath);
                                                     break;
                                                 }
                                             }
@@ -591,7 +591,7 @@ namespace GarteNix
                 if (firstRun == true)
                 {
                     // REPORT 
-                    Tuple<int, int, int, string, string> procMonResults = new Tuple<int, int, int, string, string>(localProcCount, localSafeCount, localDangCount, DangStuff, SafeStuff);
+                    Tuple<int, int, int, string, string> procMonResults = new Tuple<int, int, int, string, string>(localProcCount, localSafeCount, localDangCount, dangerousNames, safeNames);
                     WorkerProcMon.ReportProgress(60, procMonResults);
                 }
 
@@ -607,7 +607,7 @@ namespace GarteNix
             // END THE PROCESS LOOP    
 
             // REPORT - END    
-            e.Result = new Tuple<int, int, int, string, string>(localProcCount, localSafeCount, localDangCount, DangStuff, SafeStuff);
+            e.Result = new Tuple<int, int, int, string, string>(localProcCount, localSafeCount, localDangCount, dangerousNames, safeNames);
         }
 
         private void WorkerProcMon_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -683,8 +683,8 @@ namespace GarteNix
             int width = panelDetection.Width;
             // Only the top 85% of the panel's height is filled, so a strip stays at the bottom.
             int height = (int)(panelDetection.Height * 0.85);
-            using Brush myNewColor = new SolidBrush(Color.FromArgb(230, 57, 70));
-            e.Graphics.FillRectangle(myNewColor, 0, 0, width, height);
+            using Brush fillBrush = new SolidBrush(Color.FromArgb(230, 57, 70));
+            e.Graphics.FillRectangle(fillBrush, 0, 0, width, height);
         }
 
         private void buttonDismissFile_MouseEnter(object sender, EventArgs e)
@@ -752,8 +752,8 @@ namespace GarteNix
         {
             int width = panelProcCheck.Width;
             int height = (int)(panelProcCheck.Height * 0.85);
-            using Brush myNewColor = new SolidBrush(Color.FromArgb(170, 220, 230));
-            e.Graphics.FillRectangle(myNewColor, 0, 0, width, height);
+            using Brush fillBrush = new SolidBrush(Color.FromArgb(170, 220, 230));
+            e.Graphics.FillRectangle(fillBrush, 0, 0, width, height);
         }
 
         private void buttonTrustProc_MouseEnter(object sender, EventArgs e)
@@ -817,8 +817,8 @@ namespace GarteNix
         {
             int width = panelNoDetections.Width;
             int height = (int)(panelNoDetections.Height * 0.85);
-            using Brush myNewColor = new SolidBrush(Color.FromArgb(170, 220, 230));
-            e.Graphics.FillRectangle(myNewColor, 0, 0, width, height);
+            using Brush fillBrush = new SolidBrush(Color.FromArgb(170, 220, 230));
+            e.Graphics.FillRectangle(fillBrush, 0, 0, width, height);
         }
 
 
@@ -883,12 +883,12 @@ namespace GarteNix
 
             // CHECK IF EXISTS FIRST
             bool foundItem = false;
-            foreach (ListViewItem currentitem in listViewTrustedFiles.Items)
+            foreach (ListViewItem currentItem in listViewTrustedFiles.Items)
             {
                 // Rows with fewer than four cells have no hash column and are skipped.
-                if (currentitem.SubItems.Count >= 4)
+                if (currentItem.SubItems.Count >= 4)
                 {
-                    if (currentitem.SubItems[3].Text.ToLower() == firstHash.ToLower())
+                    if (currentItem.SubItems[3].Text.ToLower() == firstHash.ToLower())
                     {
                         // FOUND ID -- SKIP
                         foundItem = true;
@@ -902,11 +902,11 @@ namespace GarteNix
             {
                 // ADD 
                 // NAME = PATH = DATE = SHA2KEY
-                ListViewItem weeItem = new ListViewItem(Path.GetFileNameWithoutExtension(firstPath));
-                weeItem.SubItems.Add(firstPath);
-                weeItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
-                weeItem.SubItems.Add(firstHash);
-                listViewTrustedFiles.Items.Insert(0, weeItem);
+                ListViewItem newItem = new ListViewItem(Path.GetFileNameWithoutExtension(firstPath));
+                newItem.SubItems.Add(firstPath);
+                newItem.SubItems.Add(DateTime.Today.ToString("yyyy-MM-dd"));
+                newItem.SubItems.Add(firstHash);
+                listViewTrustedFiles.Items.Insert(0, newItem);
                 SaveFileData(listViewTrustedFiles, "Data_Trusted");
             }
 

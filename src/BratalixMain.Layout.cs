@@ -135,33 +135,33 @@ namespace GarteNix
             labelButtonScanRightReview.Parent = buttonScanRightReview;
             labelButtonScanRightReview.Location = new Point(0, 0);
             labelScanRecommended.Parent = pictureBoxScanLeft;
-            labelScanRecommended.Location = new Point((int)(pictureBoxScanLeft.Width / 2 - labelScanRecommended.Width / 2), (int)(pictureBoxScanLeft.Height * 0.05));
+            labelScanRecommended.Location = new Point(pictureBoxScanLeft.Width / 2 - labelScanRecommended.Width / 2, (int)(pictureBoxScanLeft.Height * 0.05));
             labelScanRecommended2.Parent = pictureBoxScanLeft;
             labelScanRecommended2.Location = new Point(pictureBoxScanLeft.Width / 2 - labelScanRecommended2.Width / 2, (int)(pictureBoxScanLeft.Height * 0.19));
             labelScanRecommended3.Parent = pictureBoxScanLeft;
             labelScanRecommended3.Location = new Point((int)(pictureBoxScanLeft.Width * 0.06), (int)(pictureBoxScanLeft.Height * 0.39));
             labelScanRecommended4.Parent = pictureBoxScanLeft;
-            labelScanRecommended4.Location = new Point((int)(pictureBoxScanLeft.Width / 2), (int)(pictureBoxScanLeft.Height * 0.39));
+            labelScanRecommended4.Location = new Point(pictureBoxScanLeft.Width / 2, (int)(pictureBoxScanLeft.Height * 0.39));
             labelScanRecommended5.Parent = pictureBoxScanLeft;
             labelScanRecommended5.Location = new Point((int)(pictureBoxScanLeft.Width / 2 + (pictureBoxScanLeft.Width * 0.012)), (int)(pictureBoxScanLeft.Height * 0.50));
             labelScanProcesses.Parent = pictureBoxScanMiddle;
-            labelScanProcesses.Location = new Point((int)(pictureBoxScanMiddle.Width / 2 - labelScanProcesses.Width / 2), (int)(pictureBoxScanMiddle.Height * 0.05));
+            labelScanProcesses.Location = new Point(pictureBoxScanMiddle.Width / 2 - labelScanProcesses.Width / 2, (int)(pictureBoxScanMiddle.Height * 0.05));
             labelScanProcesses2.Parent = pictureBoxScanMiddle;
             labelScanProcesses2.Location = new Point(pictureBoxScanMiddle.Width / 2 - labelScanProcesses2.Width / 2, (int)(pictureBoxScanMiddle.Height * 0.19));
             labelScanProcesses3.Parent = pictureBoxScanMiddle;
             labelScanProcesses3.Location = new Point((int)(pictureBoxScanMiddle.Width * 0.06), (int)(pictureBoxScanMiddle.Height * 0.39));
             labelScanProcesses4.Parent = pictureBoxScanMiddle;
-            labelScanProcesses4.Location = new Point((int)(pictureBoxScanMiddle.Width / 2), (int)(pictureBoxScanMiddle.Height * 0.39));
+            labelScanProcesses4.Location = new Point(pictureBoxScanMiddle.Width / 2, (int)(pictureBoxScanMiddle.Height * 0.39));
             labelScanProcesses5.Parent = pictureBoxScanMiddle;
             labelScanProcesses5.Location = new Point((int)(pictureBoxScanMiddle.Width / 2 + (pictureBoxScanMiddle.Width * 0.012)), (int)(pictureBoxScanMiddle.Height * 0.50));
             labelScanCustom.Parent = pictureBoxScanRight;
-            labelScanCustom.Location = new Point((int)(pictureBoxScanRight.Width / 2 - labelScanCustom.Width / 2), (int)(pictureBoxScanRight.Height * 0.05));
+            labelScanCustom.Location = new Point(pictureBoxScanRight.Width / 2 - labelScanCustom.Width / 2, (int)(pictureBoxScanRight.Height * 0.05));
             labelScanCustom2.Parent = pictureBoxScanRight;
             labelScanCustom2.Location = new Point(pictureBoxScanRight.Width / 2 - labelScanCustom2.Width / 2, (int)(pictureBoxScanRight.Height * 0.19));
             labelScanCustom3.Parent = pictureBoxScanRight;
             labelScanCustom3.Location = new Point((int)(pictureBoxScanRight.Width * 0.06), (int)(pictureBoxScanRight.Height * 0.39));
             labelScanCustom4.Parent = pictureBoxScanRight;
-            labelScanCustom4.Location = new Point((int)(pictureBoxScanRight.Width / 2), (int)(pictureBoxScanRight.Height * 0.39));
+            labelScanCustom4.Location = new Point(pictureBoxScanRight.Width / 2, (int)(pictureBoxScanRight.Height * 0.39));
             labelScanCustom5.Parent = pictureBoxScanRight;
             labelScanCustom5.Location = new Point((int)(pictureBoxScanRight.Width / 2 + (pictureBoxScanRight.Width * 0.012)), (int)(pictureBoxScanRight.Height * 0.50));
             //Panel Settings
@@ -303,18 +303,18 @@ namespace GarteNix
                 string newFilePath = newFile.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[0];
                 string newFileSHA = newFile.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[1];
 
-                bool firstOccurance = true;
+                bool firstOccurrence = true;
                 foreach (ListViewItem item in listViewTrustedFiles.Items)
                 {
                     // Duplicates are matched on the hash in sub-item 3, ignoring case. The same
                     // binary under another path is therefore not added again.
                     if (item.SubItems.Count >= 4 && item.SubItems[3].Text.ToLower() == newFileSHA.ToLower())
                     {
-                        firstOccurance = false;
+                        firstOccurrence = false;
                         break;
                     }
                 }
-                if (firstOccurance)
+                if (firstOccurrence)
                 {
                     // Sub-item order is name, path, date, hash. This must match the index 3
                     // checked above and the layout SaveFileData writes.

@@ -373,16 +373,16 @@ namespace GarteNix
             }
         }
 
-        private void ToggleNewButtons(bool Enbl)
+        private void ToggleNewButtons(bool enable)
         {
-            if (Enbl == true)
+            if (enable == true)
             {
                 buttonShowProc.Enabled = true;
                 labelShowProc.Enabled = true;
                 buttonScanUnknown.Enabled = true;
                 labelScanUnknown.Enabled = true;
             }
-            else if (Enbl == false)
+            else if (enable == false)
             {
                 buttonShowProc.Enabled = false;
                 labelShowProc.Enabled = false;
@@ -770,9 +770,9 @@ namespace GarteNix
             tempTrustedProcessesList.Clear();
             if (listViewTrustedFiles.Items.Count > 0)
             {
-                for (int variable = 0; variable < listViewTrustedFiles.Items.Count; variable++)
+                for (int i = 0; i < listViewTrustedFiles.Items.Count; i++)
                 {
-                    tempTrustedProcessesList.Add(listViewTrustedFiles.Items[variable].SubItems[3].Text);
+                    tempTrustedProcessesList.Add(listViewTrustedFiles.Items[i].SubItems[3].Text);
                 }
             }
 
@@ -780,14 +780,14 @@ namespace GarteNix
             tempHistoryScannedList.Clear();
             if (listViewHistory.Items.Count > 0)
             {
-                for (int variable = 0; variable < listViewHistory.Items.Count; variable++)
+                for (int i = 0; i < listViewHistory.Items.Count; i++)
                 {
-                    bool clean = false;
-                    if (listViewHistory.Items[variable].SubItems[2].Text[0].ToString() != "0")
+                    bool detected = false;
+                    if (listViewHistory.Items[i].SubItems[2].Text[0].ToString() != "0")
                     {
-                        clean = true;
+                        detected = true;
                     }
-                    tempHistoryScannedList.Add(listViewHistory.Items[variable].SubItems[4].Text.ToString() + "{&}" + clean.ToString());
+                    tempHistoryScannedList.Add(listViewHistory.Items[i].SubItems[4].Text + "{&}" + detected.ToString());
                 }
             }
         }
@@ -797,11 +797,11 @@ namespace GarteNix
             tempAPIList.Clear();
             if (listViewAPIKey.Items.Count > 0)
             {
-                for (int variable = 0; variable < listViewAPIKey.Items.Count; variable++)
+                for (int i = 0; i < listViewAPIKey.Items.Count; i++)
                 {
                     // Keys are lowercased when copied, so key text is compared in lower case from
                     // here on.
-                    tempAPIList.Add(listViewAPIKey.Items[variable].SubItems[0].Text.ToLower());
+                    tempAPIList.Add(listViewAPIKey.Items[i].SubItems[0].Text.ToLower());
                 }
             }
 

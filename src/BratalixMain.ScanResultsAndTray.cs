@@ -158,36 +158,36 @@ namespace GarteNix
         /// </summary>
         private void WorkerScan_ProgressChanged(object? sender, ProgressChangedEventArgs e)
         {
-            var rp = e.UserState as Tuple<int, int, string, string, string, string, string>;
+            var report = e.UserState as Tuple<int, int, string, string, string, string, string>;
 
-            if (rp != null)
+            if (report != null)
             {
                 // Progress 90 is a signal meaning one file has finished, not a percentage; every
                 // other value only refreshes the progress labels.
                 if (e.ProgressPercentage == 90) // after scan is complete
                 {
                     // Add item to history
-                    string apiLink = (rp.Item5.Split("(&)", 3, StringSplitOptions.RemoveEmptyEntries))[0];
+                    string fileSHA = (report.Item5.Split("(&)", 3, StringSplitOptions.RemoveEmptyEntries))[0];
                     // Item5 must hold exactly three "(&)"-separated non-empty parts, or the
                     // indexing throws IndexOutOfRangeException.
-                    string hResult = (rp.Item5.Split("(&)", 3, StringSplitOptions.RemoveEmptyEntries))[1];
-                    string hVirus = (rp.Item5.Split("(&)", 3, StringSplitOptions.RemoveEmptyEntries))[2];
-                    var listHistory = new ListViewItem(Path.GetFileNameWithoutExtension(rp.Item3))
+                    string analysisDays = (report.Item5.Split("(&)", 3, StringSplitOptions.RemoveEmptyEntries))[1];
+                    string apiKey = (report.Item5.Split("(&)", 3, StringSplitOptions.RemoveEmptyEntries))[2];
+                    var listHistory = new ListViewItem(Path.GetFileNameWithoutExtension(report.Item3))
                     {
                         SubItems =
                         {
-                            rp.Item3, // path
-                            rp.Item4, // exit code
+                            report.Item3, // path
+                            report.Item4, // result
                             DateTime.Today.ToString("yyyy-MM-dd"),
-                            apiLink
+                            fileSHA
                         }
                     };
                     // Remove duplicate from history
                     foreach (ListViewItem item in listViewHistory.Items)
                     {
-                        // SubItems[4] is the link column; matching entries are dropped so each
-                        // link appears once, with the newest at the top.
-                        if (item.SubItems[4].Text == apiLink)
+                        // SubItems[4] is the identifier column; matching entries are dropped so each
+                        // file appears once, with the newest at the top.
+                        if (item.SubItems[4].Text == fileSHA)
                         {
                             // Removing during foreach over Items would normally break enumeration,
                             // so at most one duplicate is expected here.
@@ -200,32 +200,28 @@ namespace GarteNix
                     SaveFileData(listViewHistory, "Data_History");
 
                     // Add item to final panelReport
-                    scanFinalReport.Add(rp.Item3 + "[&]" + rp.Item4 + "[&]" + rp.Item7 + "[&]" + hResult + "[&]" + apiLink);
+                    scanFinalReport.Add(report.Item3 + "[&]" + report.Item4 + "[&]" + report.Item7 + "[&]" + analysisDays + "[&]" + fileSHA);
 
                     // Check if report panel should be shown and count
-                    char rpx = ((rp.Item4)[0]);
+                    char resultStart = report.Item4[0];
                     // Only the first character of the result is checked: a result starting with
                     // "0" counts as clean, anything else as a detection; an empty result throws.
-                    if (rpx.ToString() != "0")
+                    if (resultStart.ToString() != "0")
                     {
                         scanFinalReportDetections++;
                     }
 
                     // Save Key Usage
-                    foreach (var item in listViewAPIKey.Items)
+                    foreach (ListViewItem item in listViewAPIKey.Items)
                     {
                         // The third part of Item5 is matched against the key column
                         // case-insensitively, and that key's usage count goes up by one.
-                        if (((ListViewItem)item).Text.ToLower() == hVirus.ToLower())
+                        if (item.Text.ToLower() == apiKey.ToLower())
                         {
                             // A count that is not a number is left unchanged instead of reset.
-                            if (int.TryParse(((ListViewItem)item).SubItems[1].Text, out int num))
+                            if (int.TryParse(item.SubItems[1].Text, out int num))
                             {
-                                (((ListViewItem)item).SubItems[1]).Text = (num + 1).ToString(); // upgrade value by 1
-                            }
-                            else
-                            {
-                                (((ListViewItem)item).SubItems[1]).Text = ((ListViewItem)item).SubItems[1].Text; // retain old value
+                                item.SubItems[1].Text = (num + 1).ToString(); // upgrade value by 1
                             }
                         }
                     }
@@ -243,28 +239,28 @@ namespace GarteNix
                     string progressPercent = "0%";
                     // With index 0 the percent shows 0% even though one file is done; from index 1
                     // on, (index + 1) * 100 / total, e.g. index 4 of 10 gives 50%.
-                    if (rp.Item1 != 0 && rp.Item2 != 0) // if both are not 0
+                    if (report.Item1 != 0 && report.Item2 != 0) // if both are not 0
                     {
                         // Integer division rounds down, so 2 of 3 shows 66%.
-                        int calcPercentage = ((rp.Item1 + 1) * 100) / rp.Item2;
+                        int calcPercentage = ((report.Item1 + 1) * 100) / report.Item2;
                         progressPercent = calcPercentage + "%";
                     }
 
                     // The index is zero-based, so the count shows index + 1, e.g. "5 / 10".
-                    string progressCompleted = (rp.Item1 + 1).ToString();
+                    string progressCompleted = (report.Item1 + 1).ToString();
                     string progressDivider = @" / ";
-                    string progressTotal = (rp.Item2).ToString();
+                    string progressTotal = (report.Item2).ToString();
 
                     string progressCount = progressCompleted + progressDivider + progressTotal;
 
-                    string progressTarget = Path.GetFileNameWithoutExtension(rp.Item3);
+                    string progressTarget = Path.GetFileNameWithoutExtension(report.Item3);
 
                     // scanSelected picks which of the three scan cards shows the progress: 0
                     // recommended, 1 process monitor, 2 custom.
                     switch (scanSelected)
                     {
                         case 0: // recommended
-                            labelScanRecommended2.Text = rp.Item6;
+                            labelScanRecommended2.Text = report.Item6;
                             // The status label is centred horizontally on the card and placed at
                             // 19% of its height, so it has to be re-centred after its text changes
                             // width.
@@ -280,7 +276,7 @@ namespace GarteNix
                             labelScanRecommended5.Text = progressTarget;
                             break;
                         case 1: // Process Monitor
-                            labelScanProcesses2.Text = rp.Item6;
+                            labelScanProcesses2.Text = report.Item6;
                             labelScanProcesses2.Location = new Point(pictureBoxScanMiddle.Width / 2 - labelScanProcesses2.Width / 2, (int)(pictureBoxScanMiddle.Height * .19));
 
                             labelScanProcesses3.Text = progressPercent;
@@ -292,7 +288,7 @@ namespace GarteNix
                             labelScanProcesses5.Text = progressTarget;
                             break;
                         case 2: // Custom
-                            labelScanCustom2.Text = rp.Item6;
+                            labelScanCustom2.Text = report.Item6;
                             labelScanCustom2.Location = new Point(pictureBoxScanRight.Width / 2 - labelScanCustom2.Width / 2, (int)(pictureBoxScanRight.Height * .19));
 
                             labelScanCustom3.Text = progressPercent;
@@ -320,7 +316,7 @@ namespace GarteNix
         /// </summary>
         private static List<string> FindRegistryKeys(List<string> registryPaths)
         {
-            var stringReg = new List<string>();
+            var registryValues = new List<string>();
 
             foreach (string registryRoot in registryPaths)
             {
@@ -360,7 +356,7 @@ namespace GarteNix
                             string? valueData = key.GetValue(valueName)?.ToString();
                             if (valueData != null)
                             {
-                                stringReg.Add(valueData.ToString());
+                                registryValues.Add(valueData.ToString());
                             }
                         }
                     }
@@ -371,7 +367,7 @@ namespace GarteNix
                 }
             }
 
-            return stringReg;
+            return registryValues;
         }
 
         /// <summary>
@@ -601,9 +597,9 @@ namespace GarteNix
             bool itemExists = false;
             // The key column is compared case-insensitively so the same hash in a different case
             // is not added twice.
-            foreach (var item in listViewTrustedFiles.Items)
+            foreach (ListViewItem item in listViewTrustedFiles.Items)
             {
-                if (((ListViewItem)item).SubItems[3].Text.ToLower() == hashToTrust.ToLower())
+                if (item.SubItems[3].Text.ToLower() == hashToTrust.ToLower())
                 {
                     itemExists = true;
                     break;

@@ -30,19 +30,19 @@ namespace GarteNix
         {
             if (Clipboard.ContainsText() == true)
             {
-                string getClipboard = Clipboard.GetText();
+                string clipboardText = Clipboard.GetText();
 
                 foreach (ListViewItem item in listViewAPIKey.Items)
                 {
-                    if (item.SubItems[0].Text == getClipboard)
+                    if (item.SubItems[0].Text == clipboardText)
                     {
-                        MessageBox.Show("The API key \"" + getClipboard + "\" already exists", "Bratalix", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show("The API key \"" + clipboardText + "\" already exists", "Bratalix", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
                 }
                 ListViewItem itemAPI = new ListViewItem();
 
-                itemAPI.Text = getClipboard;
+                itemAPI.Text = clipboardText;
                 itemAPI.SubItems.Add("0");
                 listViewAPIKey.Items.Insert(0, itemAPI);
 
@@ -140,16 +140,16 @@ namespace GarteNix
                     if (prc.ProcessName.ToLower() != "idle")
                     {
                         string eFile = "";
-                        string prcSHA = "";
+                        string fileSHA = "";
                         // MainModule throws for processes the user can't open, such as protected
                         // or system ones. Those processes end up with an empty path and are
                         // skipped.
                         try { eFile = prc.MainModule?.FileName ?? ""; } catch { eFile = ""; }
-                        try { prcSHA = Get_SHA256(eFile) ?? ""; } catch { prcSHA = ""; }
-                        if (eFile != "" && prcSHA != "") 
+                        try { fileSHA = Get_SHA256(eFile) ?? ""; } catch { fileSHA = ""; }
+                        if (eFile != "" && fileSHA != "") 
                         {
                             //root is same as Bratalix App
-                            if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
+                            if (!string.IsNullOrEmpty(appSHARoot) && fileSHA == appSHARoot)
                             {
                                 //skip to avoid Warning: Infinite loop!
                                 continue;
@@ -159,13 +159,13 @@ namespace GarteNix
                             // same hash is dropped, so each distinct file is queried once. The
                             // hash is matched as a suffix after "<&>", so the path part never
                             // affects the check.
-                            bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                            if (detListHasprcSHA == false)
+                            bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                            if (alreadyListed == false)
                             {
                                 // Entries are stored as "path<&>sha". Later code splits on the
                                 // first "<&>" with a limit of 2, so a path that contains "<&>"
                                 // would end up in the wrong field.
-                                detectionList.Add(eFile + "<&>" + prcSHA); }
+                                detectionList.Add(eFile + "<&>" + fileSHA); }
 
                                 report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing processes", "-");
                                 WorkerScan.ReportProgress(60, report);
@@ -218,21 +218,21 @@ namespace GarteNix
                                         // skipped.
                                         if (shellInfo.TargetPath != "" && System.IO.File.Exists(shellInfo.TargetPath))
                                         {
-                                            string prcSHA = "";
-                                            try { prcSHA = Get_SHA256(shellInfo.TargetPath) ?? ""; } catch { prcSHA = ""; }
-                                            if (prcSHA != "") 
+                                            string fileSHA = "";
+                                            try { fileSHA = Get_SHA256(shellInfo.TargetPath) ?? ""; } catch { fileSHA = ""; }
+                                            if (fileSHA != "") 
                                             {
                                                 //root is same as Bratalix App
-                                                if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
+                                                if (!string.IsNullOrEmpty(appSHARoot) && fileSHA == appSHARoot)
                                                 {
                                                     //skip to avoid Warning: Infinite loop!
                                                     continue;
                                                 }
 
-                                                bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                                                if (detListHasprcSHA == false)
+                                                bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                                                if (alreadyListed == false)
                                                 {
-                                                    detectionList.Add(shellInfo.TargetPath + "<&>" + prcSHA);
+                                                    detectionList.Add(shellInfo.TargetPath + "<&>" + fileSHA);
                                                 }
                                             
                                                 report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing startup folders", "-");
@@ -245,21 +245,21 @@ namespace GarteNix
                                     }
                                     else
                                     {
-                                        string prcSHA = "";
-                                        try { prcSHA = Get_SHA256(fPath) ?? ""; } catch { prcSHA = ""; }
-                                        if (prcSHA != "") 
+                                        string fileSHA = "";
+                                        try { fileSHA = Get_SHA256(fPath) ?? ""; } catch { fileSHA = ""; }
+                                        if (fileSHA != "") 
                                         {
                                             //root is same as Bratalix App
-                                            if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
+                                            if (!string.IsNullOrEmpty(appSHARoot) && fileSHA == appSHARoot)
                                             {
                                                 //skip to avoid Warning: Infinite loop!
                                                 continue;
                                             }
 
-                                            bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                                            if (detListHasprcSHA == false) 
+                                            bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                                            if (alreadyListed == false) 
                                             {
-                                                detectionList.Add(fPath + "<&>" + prcSHA);
+                                                detectionList.Add(fPath + "<&>" + fileSHA);
                                             }
                                             
                                             report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing startup folders", "-");
@@ -293,21 +293,21 @@ namespace GarteNix
 
                                     if (System.IO.File.Exists(fPath) && Path.GetFileName(fPath).ToLower() != "desktop.ini")
                                     {
-                                        string prcSHA = "";
-                                        try { prcSHA = Get_SHA256(fPath) ?? ""; } catch { prcSHA = ""; }
-                                        if (prcSHA != "") 
+                                        string fileSHA = "";
+                                        try { fileSHA = Get_SHA256(fPath) ?? ""; } catch { fileSHA = ""; }
+                                        if (fileSHA != "") 
                                         {
                                             //root is same as Bratalix App
-                                            if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
+                                            if (!string.IsNullOrEmpty(appSHARoot) && fileSHA == appSHARoot)
                                             {
                                                 //skip to avoid Warning: Infinite loop!
                                                 continue;
                                             }
 
-                                            bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                                            if (detListHasprcSHA == false)
+                                            bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                                            if (alreadyListed == false)
                                             {
-                                                detectionList.Add(fPath + "<&>" + prcSHA);
+                                                detectionList.Add(fPath + "<&>" + fileSHA);
                                             }
                                             
                                             report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing temp/roaming", "-");
@@ -352,21 +352,21 @@ namespace GarteNix
                                 }
                             }
 
-                            string prcSHA = "";
-                            try { prcSHA = Get_SHA256(cleanedFilePath) ?? ""; } catch { prcSHA = ""; }
-                            if (prcSHA != "") 
+                            string fileSHA = "";
+                            try { fileSHA = Get_SHA256(cleanedFilePath) ?? ""; } catch { fileSHA = ""; }
+                            if (fileSHA != "") 
                             {
                                 //root is same as Bratalix App
-                                if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
+                                if (!string.IsNullOrEmpty(appSHARoot) && fileSHA == appSHARoot)
                                 {
                                     //skip to avoid Warning: Infinite loop!
                                     continue;
                                 }
 
-                                bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                                if (detListHasprcSHA == false)
+                                bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                                if (alreadyListed == false)
                                 {
-                                    detectionList.Add(cleanedFilePath + "<&>" + prcSHA);
+                                    detectionList.Add(cleanedFilePath + "<&>" + fileSHA);
                                 }
                                 
                                 report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing registry", "-");
@@ -391,36 +391,36 @@ namespace GarteNix
                             // expanded. Without a '.' after the last backslash the walk stops
                             // at the last character and the whole text is kept.
                             string cleanedTaskEntry = taskEntry.Replace("\"", "");
-                            int SRC = cleanedTaskEntry.LastIndexOf(@"\"); // SRC = System Root Character
-                            do { SRC = SRC + 1; } while (SRC < cleanedTaskEntry.Length - 1 && cleanedTaskEntry[SRC].ToString() != ".");
-                            int EXR = SRC; //end of root folder
+                            int extensionDot = cleanedTaskEntry.LastIndexOf(@"\"); // the last backslash, then the '.' after it
+                            do { extensionDot = extensionDot + 1; } while (extensionDot < cleanedTaskEntry.Length - 1 && cleanedTaskEntry[extensionDot].ToString() != ".");
+                            int commandEnd = extensionDot; // end of the command, before its arguments
                             do
                             {
-                                EXR = EXR + 1;
+                                commandEnd = commandEnd + 1;
                                 // With no space after the extension, the command ends at the
                                 // string's end, and the whole remainder is kept.
-                                if (EXR == cleanedTaskEntry.Length) { break; }
+                                if (commandEnd == cleanedTaskEntry.Length) { break; }
 
-                            } while (cleanedTaskEntry[EXR].ToString() != " ");
+                            } while (cleanedTaskEntry[commandEnd].ToString() != " ");
 
-                            cleanedTaskEntry = cleanedTaskEntry.Substring(0, EXR);
+                            cleanedTaskEntry = cleanedTaskEntry.Substring(0, commandEnd);
                             cleanedTaskEntry = Environment.ExpandEnvironmentVariables(cleanedTaskEntry);
 
-                            string prcSHA = "";
-                            try { prcSHA = Get_SHA256(cleanedTaskEntry) ?? ""; } catch { prcSHA = ""; }
-                            if (prcSHA != "") 
+                            string fileSHA = "";
+                            try { fileSHA = Get_SHA256(cleanedTaskEntry) ?? ""; } catch { fileSHA = ""; }
+                            if (fileSHA != "") 
                             {
                                 //root is same as Bratalix App
-                                if (!string.IsNullOrEmpty(appSHARoot) && prcSHA == appSHARoot)
+                                if (!string.IsNullOrEmpty(appSHARoot) && fileSHA == appSHARoot)
                                 {
                                     //skip to avoid Warning: Infinite loop!
                                     continue;
                                 }
 
-                                bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                                if (detListHasprcSHA == false)
+                                bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                                if (alreadyListed == false)
                                 {
-                                    detectionList.Add(cleanedTaskEntry + "<&>" + prcSHA);
+                                    detectionList.Add(cleanedTaskEntry + "<&>" + fileSHA);
                                 }
                                 
                                 report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing task scheduler", "-");
@@ -438,14 +438,14 @@ namespace GarteNix
                 {
                     if (WorkerScan.CancellationPending == true) { e.Cancel = true; return; }
 
-                    string prcSHA = "";
-                    try { prcSHA = Get_SHA256(fPath) ?? ""; } catch { prcSHA = ""; }
-                    if (prcSHA != "") 
+                    string fileSHA = "";
+                    try { fileSHA = Get_SHA256(fPath) ?? ""; } catch { fileSHA = ""; }
+                    if (fileSHA != "") 
                     {
-                        bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + prcSHA));
-                        if (detListHasprcSHA == false)
+                        bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + fileSHA));
+                        if (alreadyListed == false)
                         {
-                            detectionList.Add(fPath + "<&>" + prcSHA);
+                            detectionList.Add(fPath + "<&>" + fileSHA);
                         }
                         
                         report = new Tuple<int, int, string, string, string, string, string>(0, detectionList.Count, "-", "-", "-", "indexing custom file(s)", "-");
@@ -463,8 +463,8 @@ namespace GarteNix
                 string ePath = procReviewFile.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[0];
                 string newPRSHA = procReviewFile.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[1];
 
-                bool detListHasprcSHA = detectionList.Any(entry => entry.EndsWith("<&>" + newPRSHA));
-                if (detListHasprcSHA == false)
+                bool alreadyListed = detectionList.Any(entry => entry.EndsWith("<&>" + newPRSHA));
+                if (alreadyListed == false)
                 {
                     detectionList.Add(ePath + "<&>" + newPRSHA);
                 }
@@ -480,7 +480,7 @@ namespace GarteNix
                 if (WorkerScan.CancellationPending == true) { e.Cancel = true; return; }
 
                 string eFile = evalResult.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[0];
-                string prcSHA = evalResult.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[1];
+                string fileSHA = evalResult.Split("<&>", 2, StringSplitOptions.RemoveEmptyEntries)[1];
                 resultCounter = resultCounter + 1;
                 int scanDays = 0;
                 report = new Tuple<int, int, string, string, string, string, string>(resultCounter, detectionList.Count, eFile, "-", "-", "scanning", "-");
@@ -506,7 +506,7 @@ namespace GarteNix
                     {
                         if (WorkerScan.CancellationPending == true) { e.Cancel = true; return; }
 
-                        using var client = new RestClient(Settings.Default.API_URL + "/" + prcSHA);
+                        using var client = new RestClient(Settings.Default.API_URL + "/" + fileSHA);
                         var request = new RestRequest("", Method.Get);
 
                         request.AddHeader(Settings.Default.Config_API_Header_Format_1, Settings.Default.Config_API_Header_Format_2);
@@ -545,7 +545,7 @@ namespace GarteNix
                                         {
                                             report = new Tuple<int, int, string, string, string, string, string>(resultCounter, detectionList.Count, eFile, "-", "-", "re-analyzing", "-");
                                             WorkerScan.ReportProgress(80, report);
-                                            string retryRescan = RescanFile(prcSHA, APIkey);
+                                            string retryRescan = RescanFile(fileSHA, APIkey);
                                             if (retryRescan == "Complete")
                                             {
                                                 // uploadTimeOut is counted in 100 ms steps, e.g. 300
@@ -735,7 +735,7 @@ namespace GarteNix
                     // Field 5 packs sha, age in days and the key used, separated by "(&)". The
                     // receiver has to split it in that order. "n / m" is detections over all
                     // engines that gave a verdict.
-                    report = new Tuple<int, int, string, string, string, string, string>(0, 0, eFile, totalDet.ToString() + " / " + (totalDet + numUndec).ToString(), prcSHA + "(&)" + scanDays.ToString() + "(&)" + APIkey, "-" , allDet);
+                    report = new Tuple<int, int, string, string, string, string, string>(0, 0, eFile, totalDet.ToString() + " / " + (totalDet + numUndec).ToString(), fileSHA + "(&)" + scanDays.ToString() + "(&)" + APIkey, "-" , allDet);
                     WorkerScan.ReportProgress(90, report);
                 }
                 catch (Exception ex)

@@ -22,7 +22,7 @@ public class BratalixStart : Form {
   /// </summary>
   private int currentStep;
   private BratalixMain mainForm;
-  private IContainer components = (IContainer) null;
+  private IContainer components = null;
   private Label LabelStart;
   private bool fadeToVisible = true;
   private PictureBox pictureBoxLogo;
@@ -252,7 +252,7 @@ public class BratalixStart : Form {
   private void LabelSkip_Click(object sender, EventArgs e)
   {
     // Acts only while the label reads "skip", compared case-insensitively.
-    if (!(this.LabelSkip.Text.ToLower() == "skip"))
+    if (this.LabelSkip.Text.ToLower() != "skip")
       return;
     // Asks for confirmation only on first launch; later runs of the guide skip straight away.
     if (Settings.Default.FirstLaunch && MessageBox.Show("If you haven't added an API key yet, you won't be able to scan with Bratalix. However, you can always revisit this guide screen from Settings. Are you sure you want to skip the guide for now?", "Bratalix Guide", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
@@ -278,13 +278,11 @@ public class BratalixStart : Form {
 
   private void SetFont(int newFontSize)
   {
-    // Both the old font and its family are read before the old font is disposed; the new font
-    // always comes from PFC_QD's first family.
-    FontFamily fontFamily = this.LabelDescription.Font.FontFamily;
+    // The old font is disposed; the new font always comes from PFC_QD's first family.
     Font font = this.LabelDescription.Font;
     if (font != null)
       font.Dispose();
-    this.LabelDescription.Font = new Font(this.PFC_QD.Families[0], (float) newFontSize, FontStyle.Regular);
+    this.LabelDescription.Font = new Font(this.PFC_QD.Families[0], newFontSize, FontStyle.Regular);
   }
 
   private void BratalixStart_FormClosing(object sender, FormClosingEventArgs e)
@@ -302,7 +300,7 @@ public class BratalixStart : Form {
 
   private void InitializeComponent()
   {
-    this.components = (IContainer) new Container();
+    this.components = new Container();
     ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof (BratalixStart));
     this.LabelStart = new Label();
     this.pictureBoxLogo = new PictureBox();
@@ -322,7 +320,7 @@ public class BratalixStart : Form {
     this.LabelStart.Text = "Start";
     this.LabelStart.TextAlign = ContentAlignment.TopCenter;
     this.LabelStart.Click += new EventHandler(this.LabelStart_Click);
-    this.pictureBoxLogo.Image = (Image) Resources.Bratalix_Logo;
+    this.pictureBoxLogo.Image = Resources.Bratalix_Logo;
     this.pictureBoxLogo.Location = new Point(0, 32);
     this.pictureBoxLogo.Name = "pictureBoxLogo";
     this.pictureBoxLogo.Size = new Size(409, 120);
@@ -371,12 +369,12 @@ public class BratalixStart : Form {
     this.AutoScaleMode = AutoScaleMode.Font;
     this.BackColor = Color.FromArgb(29, 52, 97);
     this.ClientSize = new Size(409, 367);
-    this.Controls.Add((Control) this.LabelDescription);
-    this.Controls.Add((Control) this.LabelSkip);
-    this.Controls.Add((Control) this.LabelText);
-    this.Controls.Add((Control) this.pictureBoxLogo);
-    this.Controls.Add((Control) this.LabelStart);
-    this.Controls.Add((Control) this.LabelVisit);
+    this.Controls.Add(this.LabelDescription);
+    this.Controls.Add(this.LabelSkip);
+    this.Controls.Add(this.LabelText);
+    this.Controls.Add(this.pictureBoxLogo);
+    this.Controls.Add(this.LabelStart);
+    this.Controls.Add(this.LabelVisit);
     this.FormBorderStyle = FormBorderStyle.None;
     this.Icon = (Icon) componentResourceManager.GetObject("$this.Icon");
     this.MaximizeBox = false;

@@ -58,9 +58,9 @@ namespace GarteNix
                         }
 
                         ts.RootFolder.RegisterTaskDefinition(@"Bratalix_Uninstall", tdUninstall);
-                        Task findUnistallTask = ts.FindTask("Bratalix_Uninstall", true);
+                        Task findUninstallTask = ts.FindTask("Bratalix_Uninstall", true);
                         // Run is skipped if the task lookup returns null.
-                        findUnistallTask?.Run();
+                        findUninstallTask?.Run();
                         //Code in uninstall segment will load instead of this code (Since second command line argument will be: /finaluninstall)
                     }
 
@@ -107,8 +107,8 @@ namespace GarteNix
                     // rest.
                     if ( System.IO.Directory.Exists(Application.UserAppDataPath) )
                     {
-                        string[] allFIles = System.IO.Directory.GetFiles(Application.UserAppDataPath);
-                        foreach(var file in allFIles)
+                        string[] allFiles = System.IO.Directory.GetFiles(Application.UserAppDataPath);
+                        foreach(var file in allFiles)
                         {
                             try
                             {
