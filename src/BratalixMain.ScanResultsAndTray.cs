@@ -356,7 +356,7 @@ namespace GarteNix
                             string? valueData = key.GetValue(valueName)?.ToString();
                             if (valueData != null)
                             {
-                                registryValues.Add(valueData.ToString());
+                                registryValues.Add(valueData);
                             }
                         }
                     }
@@ -510,8 +510,8 @@ namespace GarteNix
 
             // Define first scanFinalReport record variables
             string path = (scanFinalReport[0].Split("[&]", 5, StringSplitOptions.RemoveEmptyEntries))[0];
-            string virus = (scanFinalReport[0].Split("[&]", 5, StringSplitOptions.RemoveEmptyEntries))[1];
-            string hash = (scanFinalReport[0].Split("[&]", 5, StringSplitOptions.RemoveEmptyEntries))[2];
+            string ratio = (scanFinalReport[0].Split("[&]", 5, StringSplitOptions.RemoveEmptyEntries))[1];
+            string engineNames = (scanFinalReport[0].Split("[&]", 5, StringSplitOptions.RemoveEmptyEntries))[2];
             string lastAnalysis = (scanFinalReport[0].Split("[&]", 5, StringSplitOptions.RemoveEmptyEntries))[3];
 
             // Amend labels
@@ -521,7 +521,7 @@ namespace GarteNix
             { labelDetections.Text = scanFinalReport.Count + Environment.NewLine + "detections"; }
 
             labelDetectionName2.Text = Path.GetFileNameWithoutExtension(path);
-            labelDetectionBy2.Text = virus;
+            labelDetectionBy2.Text = ratio;
 
             if (lastAnalysis == "0")
             { labelDetectionLast2.Text = "today"; }
@@ -531,7 +531,7 @@ namespace GarteNix
             else
             { labelDetectionLast2.Text = lastAnalysis + " days ago"; }
 
-            ToolTipInformation.SetToolTip(labelDetectionBy2, hash);
+            ToolTipInformation.SetToolTip(labelDetectionBy2, engineNames);
 
             // Save detections incase of crash
             SaveDetectionReport();

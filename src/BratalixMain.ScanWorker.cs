@@ -595,7 +595,7 @@ namespace GarteNix
                                         // With eminentSelection on, only engines named in the
                                         // ';'-separated API_SOLUTIONSELECTION are counted. Names
                                         // are compared trimmed and without regard to case.
-                                        if (Settings.Default.eminentSelection == true && Array.Exists(Settings.Default.API_SOLUTIONSELECTION.ToString().ToLower().Split(";"), s => s.Trim() == engineProperties.Name.ToLower()) == false) { }
+                                        if (Settings.Default.eminentSelection == true && Array.Exists(Settings.Default.API_SOLUTIONSELECTION.ToLower().Split(";"), s => s.Trim() == engineProperties.Name.ToLower()) == false) { }
                                         else
                                         {
                                             // The category is lowercased and compared to the

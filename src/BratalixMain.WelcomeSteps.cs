@@ -19,7 +19,7 @@ namespace GarteNix
         public void WelcomeSteps(int step)
         {
             // welcome menu items
-            Control[] ssCounts = new Control[]
+            Control[] startCounts = new Control[]
             {
                 labelCountScanTotal,
                 labelCountScanStr,
@@ -27,7 +27,7 @@ namespace GarteNix
                 labelCountDetectionStr
             };
 
-            Control[] ssDynamic = new Control[]
+            Control[] startMonitor = new Control[]
             {
                 labelMonitor,
                 labelLive,
@@ -43,7 +43,7 @@ namespace GarteNix
                 buttonScanUnknown
             };
 
-            Control[] scanDirectory = new Control[]
+            Control[] scanRecommended = new Control[]
             {
                 labelScanRecommended,
                 labelScanRecommended2,
@@ -99,7 +99,7 @@ namespace GarteNix
                 labelSetStartup2,
                 labelSetStartup3
             };
-            Control[] settings3rdParty = new Control[]
+            Control[] settingsFetchOldReports = new Control[]
             {
                 labelFetchOldReport,
                 labelFetchOldReport2,
@@ -115,7 +115,7 @@ namespace GarteNix
                 labelButtonDonate,
                 buttonDonate
             };
-            Control[] settingsDocumentation = new Control[]
+            Control[] settingsViewFiles = new Control[]
             {
                 labelButtonViewFiles,
                 buttonViewFiles
@@ -144,18 +144,18 @@ namespace GarteNix
                         // Step 0 is the reset: every group in the tour is enabled again, whatever
                         // step the tour stopped at.
                         List<Control> welcomeMenu = new();
-                        welcomeMenu.AddRange(ssCounts);
-                        welcomeMenu.AddRange(ssDynamic);
-                        welcomeMenu.AddRange(scanDirectory);
+                        welcomeMenu.AddRange(startCounts);
+                        welcomeMenu.AddRange(startMonitor);
+                        welcomeMenu.AddRange(scanRecommended);
                         welcomeMenu.AddRange(scanProcess);
                         welcomeMenu.AddRange(scanCustom);
                         welcomeMenu.AddRange(settingsMenu);
                         welcomeMenu.AddRange(settingsSelection);
                         welcomeMenu.AddRange(settingsStartup);
-                        welcomeMenu.AddRange(settings3rdParty);
+                        welcomeMenu.AddRange(settingsFetchOldReports);
                         welcomeMenu.AddRange(settingsAPI);
                         welcomeMenu.AddRange(settingsDonation);
-                        welcomeMenu.AddRange(settingsDocumentation);
+                        welcomeMenu.AddRange(settingsViewFiles);
                         welcomeMenu.AddRange(settingsHistory);
                         welcomeMenu.AddRange(settingsWhitelist);
                         // The top menu labels are not in the list, so they are re-enabled
@@ -181,7 +181,7 @@ namespace GarteNix
                         labelSettings.Enabled = false;
                         // The live monitor group is disabled here so that step 2 can enable it
                         // while the counts are dimmed.
-                        foreach (Control con in ssDynamic) { con.Enabled = false; }
+                        foreach (Control con in startMonitor) { con.Enabled = false; }
                     }
                     break;
 
@@ -190,8 +190,8 @@ namespace GarteNix
                     {
                         // Dimming the counts while enabling the monitor group singles out the live
                         // monitor for this step.
-                        foreach (Control con in ssCounts) { con.Enabled = false; }
-                        foreach (Control con in ssDynamic) { con.Enabled = true; }
+                        foreach (Control con in startCounts) { con.Enabled = false; }
+                        foreach (Control con in startMonitor) { con.Enabled = true; }
                     }
                     break;
 
@@ -204,7 +204,7 @@ namespace GarteNix
                         SelectMenu("Scan");
                         labelStart.Enabled = false;
                         labelScan.Enabled = true;
-                        foreach (Control con in ssCounts) { con.Enabled = true; }
+                        foreach (Control con in startCounts) { con.Enabled = true; }
                         foreach (Control con in scanProcess) { con.Enabled = false; }
                         foreach (Control con in scanCustom) { con.Enabled = false; }
                     }
@@ -215,7 +215,7 @@ namespace GarteNix
                     {
                         // Steps 4 and 5 move the single enabled scan choice from left to middle to
                         // right.
-                        foreach (Control con in scanDirectory) { con.Enabled = false; }
+                        foreach (Control con in scanRecommended) { con.Enabled = false; }
                         foreach (Control con in scanProcess) { con.Enabled = true; }
                         foreach (Control con in scanCustom) { con.Enabled = false; }
                     }
@@ -224,7 +224,7 @@ namespace GarteNix
                 //Scan (L/M)
                 case 5:
                     {
-                        foreach (Control con in scanDirectory) { con.Enabled = false; }
+                        foreach (Control con in scanRecommended) { con.Enabled = false; }
                         foreach (Control con in scanProcess) { con.Enabled = false; }
                         foreach (Control con in scanCustom) { con.Enabled = true; }
                     }
@@ -241,16 +241,16 @@ namespace GarteNix
                         labelScan.Enabled = false;
                         labelSettings.Enabled = true;
 
-                        foreach (Control con in scanDirectory) { con.Enabled = true; }
+                        foreach (Control con in scanRecommended) { con.Enabled = true; }
                         foreach (Control con in scanProcess) { con.Enabled = true; }
                         // Of the settings, only the menu group stays enabled, and steps 7 to 13
                         // then enable the rest one group at a time.
                         foreach (Control con in settingsSelection) { con.Enabled = false; }
                         foreach (Control con in settingsStartup) { con.Enabled = false; }
-                        foreach (Control con in settings3rdParty) { con.Enabled = false; }
+                        foreach (Control con in settingsFetchOldReports) { con.Enabled = false; }
                         foreach (Control con in settingsAPI) { con.Enabled = false; }
                         foreach (Control con in settingsDonation) { con.Enabled = false; }
-                        foreach (Control con in settingsDocumentation) { con.Enabled = false; }
+                        foreach (Control con in settingsViewFiles) { con.Enabled = false; }
                         foreach (Control con in settingsHistory) { con.Enabled = false; }
                         foreach (Control con in settingsWhitelist) { con.Enabled = false; }
                     }
@@ -274,13 +274,13 @@ namespace GarteNix
                 case 9:
                     {
                         foreach (Control con in settingsStartup) { con.Enabled = false; }
-                        foreach (Control con in settings3rdParty) { con.Enabled = true; }
+                        foreach (Control con in settingsFetchOldReports) { con.Enabled = true; }
                     }
                     break;
                 // API
                 case 10:
                     {
-                        foreach (Control con in settings3rdParty) { con.Enabled = false; }
+                        foreach (Control con in settingsFetchOldReports) { con.Enabled = false; }
                         foreach (Control con in settingsAPI) { con.Enabled = true; }
                     }
                     break;
@@ -301,7 +301,7 @@ namespace GarteNix
                         foreach (Control con in settingsDonation) { con.Enabled = false; }
                         // The documentation, trusted-files and history groups are enabled together
                         // here, and step 14 does not touch them again.
-                        foreach (Control con in settingsDocumentation) { con.Enabled = true; }
+                        foreach (Control con in settingsViewFiles) { con.Enabled = true; }
                         foreach (Control con in settingsWhitelist) { con.Enabled = true; }
                         foreach (Control con in settingsHistory) { con.Enabled = true; }
                     }
@@ -320,7 +320,7 @@ namespace GarteNix
                         foreach (Control con in settingsMenu) { con.Enabled = true; }
                         foreach (Control con in settingsSelection) { con.Enabled = true; }
                         foreach (Control con in settingsStartup) { con.Enabled = true; }
-                        foreach (Control con in settings3rdParty) { con.Enabled = true; }
+                        foreach (Control con in settingsFetchOldReports) { con.Enabled = true; }
                         foreach (Control con in settingsAPI) { con.Enabled = true; }
                         foreach (Control con in settingsDonation) { con.Enabled = true; }
                     }
