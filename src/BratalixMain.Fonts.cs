@@ -1,15 +1,4 @@
 using GarteNix.Properties;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Timers;
-using Microsoft.Win32.TaskScheduler;
-using RestSharp;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using Font = System.Drawing.Font;
-using Timer = System.Timers.Timer;
 
 namespace GarteNix
 {

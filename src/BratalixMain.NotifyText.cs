@@ -1,14 +1,3 @@
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Windows.Forms;
-
-using Microsoft.Win32.TaskScheduler;
-
-using RestSharp;
-
 namespace GarteNix
 {
     public partial class BratalixMain : Form
