@@ -199,7 +199,7 @@ namespace GarteNix
                 case 3:
                     {
                         // Moving to the Scan page turns the counts back on and leaves only the
-                        // directory scan choice enabled, so the three scan choices are shown one
+                        // recommended scan choice enabled, so the three scan choices are shown one
                         // at a time.
                         SelectMenu("Scan");
                         labelStart.Enabled = false;
@@ -234,7 +234,7 @@ namespace GarteNix
                 //Settings
                 case 6:
                     {
-                        // The directory and process scan choices are enabled again here, since
+                        // The recommended and process scan choices are enabled again here, since
                         // steps 4 and 5 left them disabled; the custom choice was left enabled by
                         // step 5.
                         SelectMenu("Settings");
@@ -299,7 +299,7 @@ namespace GarteNix
                 case 13:
                     {
                         foreach (Control con in settingsDonation) { con.Enabled = false; }
-                        // The documentation, trusted-files and history groups are enabled together
+                        // The view-files, trusted-files and history groups are enabled together
                         // here, and step 14 does not touch them again.
                         foreach (Control con in settingsViewFiles) { con.Enabled = true; }
                         foreach (Control con in settingsWhitelist) { con.Enabled = true; }
